@@ -1,0 +1,13 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Windows.Automation;
+
+namespace MelsaTra;
+
+/// <summary>
+/// Delegate performing a paste; the two callbacks gate mutation and result observation.
+/// </summary>
+internal delegate DictationTerminalResult DictationPasteDispatcher(
+    string text,
+    Func<bool> canStartMutation,
+    Func<bool> canObserveResult);

@@ -1,0 +1,169 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Immutable;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO.Pipes;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Runtime.InteropServices.WindowsRuntime;
+using System.Security.Cryptography;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using System.Windows.Media;
+using MediaColor = System.Windows.Media.Color;
+using MediaPen = System.Windows.Media.Pen;
+using MediaBrushes = System.Windows.Media.Brushes;
+using MediaPoint = System.Windows.Point;
+using WinRtGlobalization = global::Windows.Globalization;
+using WinRtStorageStreams = global::Windows.Storage.Streams;
+using WinRtMediaOcr = global::Windows.Media.Ocr;
+using WinRtMediaMediaProperties = global::Windows.Media.MediaProperties;
+using WinRtMediaCapture = global::Windows.Media.Capture;
+using WinRtMediaCaptureFrames = global::Windows.Media.Capture.Frames;
+using WinRtGraphicsCapture = global::Windows.Graphics.Capture;
+using WinRtGraphicsDirectX = global::Windows.Graphics.DirectX;
+using WinRtGraphicsDirectXDirect3D11 = global::Windows.Graphics.DirectX.Direct3D11;
+using WinRtGraphicsImaging = global::Windows.Graphics.Imaging;
+using WinRtSoftwareBitmap = global::Windows.Graphics.Imaging.SoftwareBitmap;
+using WinRtBitmapEncoder = global::Windows.Graphics.Imaging.BitmapEncoder;
+using WinRtBitmapDecoder = global::Windows.Graphics.Imaging.BitmapDecoder;
+
+namespace MelsaTra;
+
+internal sealed partial class OverlayHelper
+{
+    /// <summary>
+    /// Decodes a PNG screenshot and runs Windows OCR on it to build a conversation record; returns
+    /// null when no OCR engine can be created or no lines are recognized.
+    /// </summary>
+    private async Task<ConversationSnapshot?> TryExtractConversationNativeOcrAsync(byte[] pngBytes, string bundleId, double regionWidth, string recipientName)
+    {
+        using var stream = new WinRtStorageStreams.InMemoryRandomAccessStream();
+
+        using (var writer = new WinRtStorageStreams.DataWriter(stream.GetOutputStreamAt(0)))
+        {
+            writer.WriteBytes(pngBytes);
+            await writer.StoreAsync();
+            // Detaching lets disposing the writer leave the stream open, so the decoder can still
+            // read it.
+            writer.DetachStream();
+        }
+
+        // The writer left the position at the end of the data; decoding must start from the first
+        // byte.
+        stream.Seek(0);
+        var decoder = await WinRtGraphicsImaging.BitmapDecoder.CreateAsync(stream);
+        var isWeChat = IsWeChatBundle(bundleId);
+        // WeChat images are read at double size, so every OCR coordinate comes back twice as large
+        // until rescaled below.
+        var scale = isWeChat ? 2d : 1d;
+
+        if (isWeChat)
+        {
+            var languages = WinRtMediaOcr.OcrEngine.AvailableRecognizerLanguages
+                .Select(language => language.LanguageTag)
+                .ToArray();
+            EmitCaptureDebug("wechat_ocr_languages", JsonSerializer.Serialize(languages));
+        }
+
+        // Bgra8 with premultiplied alpha is requested in both branches so the OCR engine accepts
+        // the bitmap. The checked doubling throws OverflowException rather than wrapping on an
+        // oversized image.
+        using var bitmap = isWeChat
+            ? await decoder.GetSoftwareBitmapAsync(
+                WinRtGraphicsImaging.BitmapPixelFormat.Bgra8,
+                WinRtGraphicsImaging.BitmapAlphaMode.Premultiplied,
+                new WinRtGraphicsImaging.BitmapTransform
+                {
+                    ScaledWidth = checked(decoder.PixelWidth * 2u),
+                    ScaledHeight = checked(decoder.PixelHeight * 2u)
+                },
+                WinRtGraphicsImaging.ExifOrientationMode.IgnoreExifOrientation,
+                WinRtGraphicsImaging.ColorManagementMode.DoNotColorManage)
+            : await decoder.GetSoftwareBitmapAsync(
+                WinRtGraphicsImaging.BitmapPixelFormat.Bgra8,
+                WinRtGraphicsImaging.BitmapAlphaMode.Premultiplied);
+
+        var baseEngine = CreateOcrEngine();
+        if (baseEngine is null)
+        {
+            return null;
+        }
+
+        // The region width is scaled to match the enlarged bitmap, e.g. a 400-wide region becomes
+        // 800 while the pixels are doubled.
+        var logicalRegionWidth = regionWidth * scale;
+        var lines = await ReadChatOcrLinesAsync(bitmap, baseEngine, logicalRegionWidth);
+        if (isWeChat)
+        {
+            lines = NormalizeWeChatOcrLines(lines).ToList();
+            EmitCaptureDebug("wechat_ocr_profile_lines", JsonSerializer.Serialize(lines));
+        }
+
+        // The Chinese pass runs only when such a recognizer exists; otherwise the base-language
+        // lines are used alone.
+        if (isWeChat && CreateChineseOcrEngine() is { } chineseEngine)
+        {
+            var chineseLines = NormalizeWeChatOcrLines(
+                await ReadChatOcrLinesAsync(bitmap, chineseEngine, logicalRegionWidth)).ToList();
+            EmitCaptureDebug("wechat_ocr_chinese_lines", JsonSerializer.Serialize(chineseLines));
+            lines = MergeChatOcrObservedLines(lines, chineseLines).ToList();
+            EmitCaptureDebug("wechat_ocr_merged_lines", JsonSerializer.Serialize(lines));
+        }
+
+        // Coordinates are brought back to the original scale only after merging, so both passes
+        // are compared in the same enlarged space.
+        if (scale > 1d)
+        {
+            lines = NormalizeOcrLineCoordinates(lines, scale).ToList();
+        }
+
+        if (lines.Count == 0)
+        {
+            return null;
+        }
+
+        // The snapshot builders get the unscaled region width, which matches the rescaled line
+        // coordinates.
+        return isWeChat
+            ? BuildWeChatConversationSnapshot(lines, regionWidth, recipientName)
+            : BuildWhatsAppConversationSnapshot(lines, regionWidth, recipientName);
+    }
+
+    /// <summary>
+    /// Returns the recognized text of the whole image, or null when no OCR engine is available.
+    /// </summary>
+    private async Task<string?> TryExtractTextNativeOcrAsync(byte[] pngBytes)
+    {
+        using var stream = new WinRtStorageStreams.InMemoryRandomAccessStream();
+
+        using (var writer = new WinRtStorageStreams.DataWriter(stream.GetOutputStreamAt(0)))
+        {
+            writer.WriteBytes(pngBytes);
+            await writer.StoreAsync();
+            writer.DetachStream();
+        }
+
+        stream.Seek(0);
+        var decoder = await WinRtGraphicsImaging.BitmapDecoder.CreateAsync(stream);
+        using var bitmap = await decoder.GetSoftwareBitmapAsync(
+            WinRtGraphicsImaging.BitmapPixelFormat.Bgra8,
+            WinRtGraphicsImaging.BitmapAlphaMode.Premultiplied);
+        var engine = CreateOcrEngine();
+        if (engine is null)
+        {
+            return null;
+        }
+
+        var result = await engine.RecognizeAsync(bitmap);
+        // Line breaks are reduced to bare newlines before the outer whitespace is trimmed.
+        return result.Text?.Replace("\r", "").Trim();
+    }
+}
