@@ -55,6 +55,7 @@ internal static class DictationInsertProtocol
             || text.Length > 20000
             || sha256 != Sha256(text)
             || !value.TryGetProperty("text_utf8_bytes", out bytesElement)
+            || bytesElement.ValueKind != JsonValueKind.Number
             || !bytesElement.TryGetInt32(out int declaredBytes)
             || declaredBytes != Encoding.UTF8.GetByteCount(text)
             || declaredBytes > 80000

@@ -784,7 +784,7 @@ internal static class FinalPasteProtocol
         return true;
     }
 
-    private static bool TryTimestamp(string? value, out DateTimeOffset result)
+    internal static bool TryTimestamp(string? value, out DateTimeOffset result)
     {
         result = default;
         return value is not null &&

@@ -59,9 +59,9 @@ internal static class FinalPasteKeyboardGate
     public static bool ShouldSwallow(FinalPastePhase phase, int message, uint virtualKey, bool suppressionGraceActive = false)
     {
         if (!suppressionGraceActive && phase is not (
-            FinalPastePhase.Focused or
-            FinalPastePhase.Delivering or
-            FinalPastePhase.Delivered))
+            FinalPastePhase.Prepared or
+            FinalPastePhase.AwaitingPerform or
+            FinalPastePhase.Performing))
         {
             return false;
         }

@@ -8,10 +8,10 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Effects;
 using Cursors = System.Windows.Input.Cursors;
-using Windows = System.Windows;
-
 namespace MelsaTra
 {
+    using Windows = System.Windows;
+
     internal sealed class OverlayBubbleWindow : NoActivateWindow
     {
         private readonly Action<object> emit;

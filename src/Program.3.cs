@@ -178,7 +178,7 @@ internal sealed partial class OverlayHelper
         {
             // A move from Prepared to NoPending during Approve means the approval expired inside
             // that call, so the user sees the expiry instead of a bare log line.
-            if (phase == FinalPastePhase.Prepared && finalPasteMachine.Phase == FinalPastePhase.NoPending)
+            if (phase == FinalPastePhase.Prepared && finalPasteMachine.Phase == FinalPastePhase.Idle)
             {
                 ShowFinalPasteExpired(requestId);
                 return;
@@ -220,7 +220,7 @@ internal sealed partial class OverlayHelper
     }
     void CancelFinalPastePreview()
     {
-        var hadPendingApproval = finalPasteMachine.Phase != FinalPastePhase.NoPending;
+        var hadPendingApproval = finalPasteMachine.Phase != FinalPastePhase.Idle;
         finalPasteMachine.Reset();
         finalPastePreviewCapture = null;
         StopFinalPasteExpiryTimer();

@@ -81,6 +81,7 @@ internal enum FinalPasteOutcome
 internal enum NativeAcceptanceEffect
 {
     Paste,
+    Copy,
     Select,
     Execute,
     DictationInsert,

@@ -11,6 +11,26 @@ internal sealed record ScreenTaskRecaptureCommand(
   bool VisualCaptureRequired = false
 );
 
+internal sealed record ScreenTaskDockCommand(
+  string RequestId,
+  int ScreenId,
+  string Phase,
+  string ScopeLabel,
+  string AppLabel,
+  string? Message,
+  IReadOnlyList<ScreenTaskDockCandidate> Candidates
+);
+
+internal sealed record ScreenTaskDockCandidate(
+  string CandidateId,
+  string Objective,
+  string WhyNow,
+  string EffectClass,
+  string EstimatedTimeClass,
+  string EstimatedCostClass,
+  IReadOnlyList<string> MissingDecisions
+);
+
 internal sealed record ScreenTaskDockAction(
   string RequestId,
   string Action,
@@ -116,6 +136,7 @@ internal static class ScreenTaskDockProtocol
       !TryBoundedString(command, "scope_label", 128, out var scope) ||
       !TryBoundedString(command, "app_label", 512, out var appLabel) ||
       !command.TryGetProperty("screen_id", out var screenValue) ||
+      screenValue.ValueKind != JsonValueKind.Number ||
       !screenValue.TryGetInt32(out var screenId) || screenId is < 0 or > 64 ||
       !command.TryGetProperty("candidates", out var candidates) ||
       candidates.ValueKind != JsonValueKind.Array ||

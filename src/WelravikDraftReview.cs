@@ -146,6 +146,7 @@ internal sealed record DraftReviewModel(
             review.ValueKind != JsonValueKind.Object ||
             !BoundedString(review, "cycle_id", 512, out var cycleId) ||
             !review.TryGetProperty("candidate_set_version", out var versionElement) ||
+            versionElement.ValueKind != JsonValueKind.Number ||
             !versionElement.TryGetInt32(out var version) ||
             version < 1 ||
             !BoundedString(review, "situation_summary", 320, out var situation) ||

@@ -1,7 +1,5 @@
 namespace MelsaTra;
 
-readonly record struct WelravikMarkPoint(double X, double Y);
-
 readonly record struct WelravikMarkLine(WelravikMarkPoint Start, WelravikMarkPoint End);
 
 readonly record struct WelravikMarkRgb(double R, double G, double B);

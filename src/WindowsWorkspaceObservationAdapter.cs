@@ -80,15 +80,104 @@ internal static class WindowsWorkspaceObservationAdapter
             semanticUia ? contextText : null,
             MaxContextCharacters,
             out var contextTruncated);
-        var boundedTitle = NormalizeAndBound(title, MaxTitleCharacters, out var titleTruncated);
-        // Bounds use g17 with the invariant culture so every double round-trips exactly and the
-        // hash input does not vary with the current culture.
+        var windowRef = WindowRef(normalizedAppId, processId, nativeWindowIdentity, bounds);
+        return Compose(
+            requestId,
+            normalizedAppId,
+            processId,
+            windowRef,
+            "surface-" + windowRef,
+            title,
+            boundedContext,
+            contextTruncated,
+            contextSource,
+            "uia",
+            bounds,
+            capturedAt,
+            elementCapture);
+    }
+
+    /// <summary>
+    /// The same schema and limits for text recognised locally in a window the grant already names:
+    /// each block becomes one text element with "ocr" as its source. Null when no block survives.
+    /// </summary>
+    internal static Dictionary<string, object?>? BuildLocalOcrActiveWindow(
+        string requestId,
+        string appId,
+        int processId,
+        string windowRef,
+        string surfaceId,
+        string? title,
+        WindowsObservationBounds bounds,
+        IReadOnlyList<ActiveWindowLocalOcrBlock> blocks,
+        DateTimeOffset capturedAt)
+    {
+        // Recognition has no element tree, so each block's identity is its position in the
+        // reading order; refs stay stable for the same window and layout.
+        var elements = blocks
+            .Select((block, index) => new WindowsObservationElement(
+                FormattableString.Invariant($"ocr:{index}"),
+                "Text",
+                null,
+                block.Text,
+                block.Bounds,
+                null,
+                false,
+                false,
+                false,
+                false,
+                [],
+                block.Confidence))
+            .ToArray();
+        return Compose(
+            requestId,
+            appId.Trim(),
+            processId,
+            windowRef,
+            surfaceId,
+            title,
+            string.Empty,
+            false,
+            null,
+            "ocr",
+            bounds,
+            capturedAt,
+            new WindowsObservationElementCapture(elements, 0, false));
+    }
+
+    /// <summary>
+    /// Bounds use g17 with the invariant culture so every double round-trips exactly and the hash
+    /// input does not vary with the current culture. The window reference hashes app, process,
+    /// native handle and exact bounds, so moving or resizing the window yields a new windowRef and
+    /// with it new element refs and surface id.
+    /// </summary>
+    internal static string WindowRef(
+        string appId,
+        int processId,
+        long nativeWindowIdentity,
+        WindowsObservationBounds bounds)
+    {
         var boundsKey = FormattableString.Invariant(
             $"{bounds.X:g17}:{bounds.Y:g17}:{bounds.Width:g17}:{bounds.Height:g17}");
-        // The window reference hashes app, process, native handle and exact bounds, so moving or
-        // resizing the window yields a new windowRef and with it new element refs and surface id.
-        var windowRef = Sha256($"window:{normalizedAppId.ToLowerInvariant()}:{processId}:{nativeWindowIdentity}:{boundsKey}");
-        var surfaceId = "surface-" + windowRef;
+        return Sha256($"window:{appId.Trim().ToLowerInvariant()}:{processId}:{nativeWindowIdentity}:{boundsKey}");
+    }
+
+    private static Dictionary<string, object?>? Compose(
+        string requestId,
+        string normalizedAppId,
+        int processId,
+        string windowRef,
+        string surfaceId,
+        string? title,
+        string boundedContext,
+        bool contextTruncated,
+        string? contextSource,
+        string elementSource,
+        WindowsObservationBounds bounds,
+        DateTimeOffset capturedAt,
+        WindowsObservationElementCapture? elementCapture)
+    {
+        var boundedTitle = NormalizeAndBound(title, MaxTitleCharacters, out var titleTruncated);
         var preparedElements = PrepareElements(
             elementCapture,
             bounds,
@@ -106,6 +195,7 @@ internal static class WindowsWorkspaceObservationAdapter
             preparedElements,
             boundedContext,
             contextSource,
+            elementSource,
             surfaceId,
             windowRef,
             bounds);
@@ -309,6 +399,7 @@ internal static class WindowsWorkspaceObservationAdapter
         IReadOnlyList<PreparedObservationElement> elements,
         string fallbackContext,
         string? contextSource,
+        string elementSource,
         string surfaceId,
         string windowRef,
         WindowsObservationBounds surfaceBounds)
@@ -365,7 +456,7 @@ internal static class WindowsWorkspaceObservationAdapter
                     ["element"] = new Dictionary<string, object?>
                     {
                         ["elementRef"] = element.ElementRef,
-                        ["source"] = "uia",
+                        ["source"] = elementSource,
                         ["role"] = element.Role,
                         ["name"] = element.Name,
                         ["text"] = element.Text,

@@ -1,0 +1,10 @@
+namespace MelsaTra.Tests;
+
+public class HotkeyTests
+{
+    [Fact]
+    public void NamesRightOptionFromItsVirtualKey()
+    {
+        Assert.Equal("rightOption", Hotkey.FromKeyboardEvent(new KbdLlHookStruct { vkCode = 0xa5 }));
+    }
+}
