@@ -771,6 +771,8 @@ internal static class FinalPasteProtocol
         if (
             !value.TryGetProperty(key, out var item) ||
             !HasExactKeys(item, ["x", "y"]) ||
+            item.GetProperty("x").ValueKind != JsonValueKind.Number ||
+            item.GetProperty("y").ValueKind != JsonValueKind.Number ||
             !item.GetProperty("x").TryGetDouble(out var x) ||
             !item.GetProperty("y").TryGetDouble(out var y) ||
             !double.IsFinite(x) ||

@@ -56,8 +56,8 @@ namespace MelsaTra {
             if (!el.TryGetProperty(name, out var p) || p.ValueKind != JsonValueKind.Object) return NativeMethods.GetCursorPoint();
             // Unlike Point's whole-anchor fallback, a missing or non-numeric coordinate becomes 0
             // on its own, so {"x": 10} anchors at (10, 0).
-            var x = p.TryGetProperty("x", out var xv) && xv.TryGetDouble(out var xd) ? xd : 0;
-            var y = p.TryGetProperty("y", out var yv) && yv.TryGetDouble(out var yd) ? yd : 0;
+            var x = p.TryGetProperty("x", out var xv) && xv.ValueKind == JsonValueKind.Number && xv.TryGetDouble(out var xd) ? xd : 0;
+            var y = p.TryGetProperty("y", out var yv) && yv.ValueKind == JsonValueKind.Number && yv.TryGetDouble(out var yd) ? yd : 0;
             return new NativePoint(x, y);
         }
         public static List<string> StringArray(this JsonElement el, string name) {
