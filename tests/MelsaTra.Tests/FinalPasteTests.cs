@@ -164,6 +164,7 @@ public class FinalPasteTests
     [InlineData("preview", "request_id", "'  '")]
     [InlineData("preview", "extra", "1")]
     [InlineData("preview", "anchor", "{'x':1}")]
+    [InlineData("preview", "anchor", "{'x':'1','y':2}")]
     [InlineData("preview", "destination.platform", "'macos'")]
     [InlineData("preview", "destination.process_id", "'42'")]
     [InlineData("preview", "destination.window.hwnd", "'1A2B'")]
