@@ -27,8 +27,8 @@ internal sealed record DoATaskWorkspaceApplyJournalOperation(
     string backup_portable_path,
     DoATaskWorkspaceNativeManifestEntry before,
     DoATaskWorkspaceNativeManifestEntry after,
-    uint? directory_volume,
-    ulong? directory_file_index);
+    uint? directory_volume = null,
+    ulong? directory_file_index = null);
 
 internal sealed record DoATaskWorkspaceApplyJournalPayload(
     string journal_version,

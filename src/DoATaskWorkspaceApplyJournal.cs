@@ -356,6 +356,54 @@ internal sealed partial class DoATaskWorkspaceApplyJournal
     }
 
     /// <summary>
+    /// Only the shapes the broker records pass, so a journal read back from disk cannot steer
+    /// recovery into an operation the broker never writes. Temporaries and backups must carry the
+    /// reserved prefix: recovery deletes them, and must never delete a workspace file.
+    /// </summary>
+    internal static void ValidateOperation(DoATaskWorkspaceApplyJournalOperation operation)
+    {
+        var path = operation.portable_path;
+        var backup = operation.backup_portable_path;
+        var before = operation.before;
+        var after = operation.after;
+        bool Entry(DoATaskWorkspaceNativeManifestEntry? entry, string kind) =>
+            entry is not null && entry.kind == kind && entry.portable_path == path;
+        bool reservedBackup = Portable(backup) && ReservedArtifactPath(backup);
+        bool noIdentity = operation.directory_volume is null && operation.directory_file_index is null;
+        bool valid = Portable(path) && operation.kind switch
+        {
+            // A temporary sits beside its target, so both share a parent directory.
+            "temporary" => ReservedArtifactPath(path) && backup is null && before is null && noIdentity
+                && after is { kind: "file" } && Portable(after.portable_path)
+                && Parent(after.portable_path) == Parent(path),
+            "created_directory" => backup is null && before is null && Entry(after, "directory") && noIdentity,
+            "added" => backup is null && before is null && Entry(after, "file") && noIdentity,
+            "modified" => reservedBackup && Entry(before, "file") && Entry(after, "file") && noIdentity,
+            "deleted" => reservedBackup && Entry(before, "file") && after is null && noIdentity,
+            "removed_directory" => reservedBackup && Entry(before, "directory") && after is null
+                && operation.directory_volume is not null && operation.directory_file_index is not null,
+            _ => false,
+        };
+        if (!valid)
+            throw new DoATaskWorkspaceApplyJournalException("invalid");
+    }
+
+    static bool Portable(string? portablePath)
+    {
+        try
+        {
+            DoATaskWorkspaceApplyProtocol.ValidatePortablePath(portablePath!);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    static string Parent(string portablePath) => portablePath[..Math.Max(0, portablePath.LastIndexOf('/'))];
+
+    /// <summary>
     /// Matches any final path segment that uses the journal's own name prefix, whatever follows it.
     /// </summary>
     static bool ReservedArtifactPath(string portablePath)

@@ -21,6 +21,22 @@ internal sealed record DoATaskWorkspaceNativeCommand(
 );
 
 /// <summary>
+/// Printed once, just before the first change to the workspace, so the host knows the apply has
+/// begun even if the receipt never comes.
+/// </summary>
+internal sealed record DoATaskWorkspaceNativeApplyStart(
+    string wire_version,
+    string type,
+    string version,
+    string apply_attempt_id,
+    string staging_id,
+    string change_set_id,
+    string execution_id,
+    string local_nonce_sha256,
+    string started_at
+);
+
+/// <summary>
 /// Nullable failure_reason is the only optional field; timestamps are kept as strings, not parsed
 /// dates.
 /// </summary>

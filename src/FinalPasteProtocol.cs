@@ -523,7 +523,7 @@ internal static class FinalPasteProtocol
             fileName.EndsWith(suffix, StringComparison.OrdinalIgnoreCase);
     }
 
-    private static string? PortableFileName(string? value)
+    internal static string? PortableFileName(string? value)
     {
         var fileName = BoundedString(value, 1, 120);
         // Names ending in a dot or space, control characters and the Windows-reserved punctuation
