@@ -295,7 +295,7 @@ internal sealed class FlowWindow : NoActivateWindow
 
         if (isEditing)
         {
-            emit(new { type = "log", level = "warn", message = "synthesize_flow_primary ignored: inline edit active" });
+            emit(new { type = "log", level = "warn", msg = "synthesize_flow_primary ignored: inline edit active" });
             return;
         }
 
