@@ -404,7 +404,7 @@ internal sealed partial class OverlayHelper
             or >= '\uf900' and <= '\ufaff');
     }
 
-    private static OcrEngine? CreateOcrEngine()
+    internal static OcrEngine? CreateOcrEngine()
     {
         // Preference order: user profile languages, then any Chinese recognizer, then English,
         // then the first available one. Null means no recognizer is installed.

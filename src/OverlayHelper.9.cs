@@ -140,7 +140,24 @@ internal sealed partial class OverlayHelper
     /// <summary>
     /// Returns the recognized text of the whole image, or null when no OCR engine is available.
     /// </summary>
-    private async Task<string?> TryExtractTextNativeOcrAsync(byte[] pngBytes)
+    private static async Task<string?> TryExtractTextNativeOcrAsync(byte[] pngBytes)
+    {
+        using var bitmap = await LoadSoftwareBitmapAsync(pngBytes);
+        var engine = CreateOcrEngine();
+        if (engine is null)
+        {
+            return null;
+        }
+
+        var result = await engine.RecognizeAsync(bitmap);
+        // Line breaks are reduced to bare newlines before the outer whitespace is trimmed.
+        return result.Text?.Replace("\r", "").Trim();
+    }
+
+    /// <summary>
+    /// Decodes a PNG into the Bgra8, premultiplied bitmap the OCR engine accepts.
+    /// </summary>
+    internal static async Task<WinRtSoftwareBitmap> LoadSoftwareBitmapAsync(byte[] pngBytes)
     {
         using var stream = new WinRtStorageStreams.InMemoryRandomAccessStream();
 
@@ -153,17 +170,8 @@ internal sealed partial class OverlayHelper
 
         stream.Seek(0);
         var decoder = await WinRtGraphicsImaging.BitmapDecoder.CreateAsync(stream);
-        using var bitmap = await decoder.GetSoftwareBitmapAsync(
+        return await decoder.GetSoftwareBitmapAsync(
             WinRtGraphicsImaging.BitmapPixelFormat.Bgra8,
             WinRtGraphicsImaging.BitmapAlphaMode.Premultiplied);
-        var engine = CreateOcrEngine();
-        if (engine is null)
-        {
-            return null;
-        }
-
-        var result = await engine.RecognizeAsync(bitmap);
-        // Line breaks are reduced to bare newlines before the outer whitespace is trimmed.
-        return result.Text?.Replace("\r", "").Trim();
     }
 }
