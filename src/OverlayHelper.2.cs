@@ -702,6 +702,214 @@ internal sealed partial class OverlayHelper
         if (value.Length <= 1) return;
         if (!lines.Contains(value)) lines.Add(value);
     }
+    private static List<string> ReadElementTextLines(AutomationElement element)
+    {
+        var pieces = new List<string>();
+        var seen = 0;
+        WalkAutomation(element, pieces, ref seen, 0);
+        // One piece can hold a multi-line document or value, so it is split back into lines.
+        return pieces
+            .SelectMany(piece => piece.Replace("\r", "\n").Split('\n'))
+            .Select(line => line.Trim())
+            .Where(line => line.Length > 0)
+            .ToList();
+    }
+    /// <summary>
+    /// Walks the Control view depth first in document order and returns true when a budget cut the
+    /// walk short: the node count, the time, the depth, or the visitor returning false.
+    /// </summary>
+    private static bool WalkControlView(
+        AutomationElement root,
+        int maxVisited,
+        int maxDepth,
+        int maxMilliseconds,
+        Func<AutomationElement, bool> visit)
+    {
+        var walker = TreeWalker.ControlViewWalker;
+        var clock = Stopwatch.StartNew();
+        var pending = new Stack<(AutomationElement Element, int Depth)>();
+        pending.Push((root, 0));
+        var visited = 0;
+        var truncated = false;
+        while (pending.Count > 0)
+        {
+            if (visited >= maxVisited || clock.ElapsedMilliseconds >= maxMilliseconds) return true;
+            var (element, depth) = pending.Pop();
+            visited++;
+            if (!visit(element)) return true;
+            var children = new List<AutomationElement>();
+            try
+            {
+                for (var child = walker.GetFirstChild(element); child != null; child = walker.GetNextSibling(child))
+                {
+                    // A child past the depth or node budget is never read; seeing it is enough to
+                    // know the walk is incomplete.
+                    if (depth >= maxDepth || visited + pending.Count + children.Count >= maxVisited)
+                    {
+                        truncated = true;
+                        break;
+                    }
+                    children.Add(child);
+                }
+            }
+            catch
+            {
+                // Some UIA providers can expose partially constructed children.
+            }
+            // Pushed in reverse so siblings are visited top to bottom.
+            for (var index = children.Count - 1; index >= 0; index--) pending.Push((children[index], depth + 1));
+        }
+        return truncated;
+    }
+    private static WindowsObservationElementCapture CaptureWorkspaceObservationElements(AutomationElement? root)
+    {
+        var elements = new List<WindowsObservationElement>();
+        if (root == null) return new WindowsObservationElementCapture(elements, 0, false);
+        var secureFieldsRemoved = 0;
+        var cut = false;
+        string? Bound(string? value, int max)
+        {
+            var trimmed = value?.Trim();
+            if (string.IsNullOrEmpty(trimmed)) return null;
+            if (trimmed.Length <= max) return trimmed;
+            cut = true;
+            return trimmed[..max];
+        }
+        var truncated = WalkControlView(
+            root,
+            WorkspaceObservationMaxVisitedNodes,
+            WorkspaceObservationMaxDepth,
+            WorkspaceObservationMaxMilliseconds,
+            element =>
+            {
+                try
+                {
+                    var current = element.Current;
+                    // Password fields are counted but never read, so no secret reaches the
+                    // observation.
+                    if (current.IsPassword)
+                    {
+                        secureFieldsRemoved++;
+                        return true;
+                    }
+                    // The runtime id is unique in the session; the automation id only stands in
+                    // when a provider gives no runtime id.
+                    var runtimeId = element.GetRuntimeId();
+                    if (runtimeId is { Length: > WorkspaceObservationMaxRuntimeIdParts }) cut = true;
+                    var identityKey = runtimeId is { Length: > 0 }
+                        ? "uia:" + string.Join('.', runtimeId.Take(WorkspaceObservationMaxRuntimeIdParts))
+                        : Bound(current.AutomationId, WorkspaceObservationMaxAutomationIdCharacters) is { } automationId
+                            ? "uia-id:" + automationId
+                            : null;
+                    var name = Bound(current.Name, WorkspaceObservationMaxElementNameCharacters);
+                    var text = Bound(
+                        ReadAutomationValue(element) ??
+                            (element.TryGetCurrentPattern(TextPattern.Pattern, out var textPattern)
+                                ? ((TextPattern)textPattern).DocumentRange.GetText(WorkspaceObservationMaxElementTextCharacters + 1)
+                                : null),
+                        WorkspaceObservationMaxElementTextCharacters);
+                    var editable = HasWritableValuePattern(element);
+                    // Unnamed structural panes carry no evidence and would spend the element
+                    // budget, so only elements with text, input or focus are kept.
+                    if (identityKey == null || (name == null && text == null && !editable && !current.HasKeyboardFocus))
+                    {
+                        return true;
+                    }
+                    var rect = current.BoundingRectangle;
+                    elements.Add(new WindowsObservationElement(
+                        identityKey,
+                        current.ControlType.ProgrammaticName.Replace("ControlType.", ""),
+                        name,
+                        text,
+                        IsUsableRect(rect) ? new WindowsObservationBounds(rect.X, rect.Y, rect.Width, rect.Height) : null,
+                        current.IsEnabled,
+                        current.HasKeyboardFocus,
+                        element.TryGetCurrentPattern(SelectionItemPattern.Pattern, out var selection) &&
+                            ((SelectionItemPattern)selection).Current.IsSelected,
+                        editable,
+                        current.IsOffscreen,
+                        [],
+                        0.9));
+                }
+                catch
+                {
+                    // An element that vanished mid-read is skipped; the rest of the tree is still
+                    // worth observing.
+                }
+                return elements.Count < WorkspaceObservationMaxElements;
+            });
+        return new WindowsObservationElementCapture(elements, secureFieldsRemoved, truncated || cut);
+    }
+    /// <summary>
+    /// The observation is optional evidence, so a failed walk only drops it; the message is left
+    /// out because provider errors can quote window content.
+    /// </summary>
+    private WindowsObservationElementCapture? CaptureWorkspaceObservationFromAutomation(IntPtr hwnd, AutomationElement root)
+    {
+        try
+        {
+            return CaptureWorkspaceObservationElements(root);
+        }
+        catch
+        {
+            EmitLog("warn", $"workspace_observation_capture_failed hwnd=0x{hwnd.ToInt64():X} content=redacted");
+            return null;
+        }
+    }
+    /// <summary>
+    /// WeChat only. The message list items right of the chat list give the visible text, and the
+    /// OCR geometry of the same pane gives who said each line.
+    /// </summary>
+    private CapturedContext? CaptureVisibleConversationContext(
+        IntPtr hwnd,
+        AutomationElement root,
+        string bundleId,
+        string? recipientName)
+    {
+        if (!IsWeChatBundle(bundleId) || string.IsNullOrWhiteSpace(recipientName)) return null;
+        if (SafeBoundingRectangle(root) is not { } rootRect) return null;
+        var composerRect = SafeBoundingRectangle(TryFindEditableElement(root, bundleId));
+        // The chat list items also hold message previews, so only items inside the chat pane that
+        // the OCR capture reads are taken.
+        var paneLeft = rootRect.Left + ComputeWeChatChatLeftInset((int)rootRect.Width);
+        var lines = new List<CapturedContextLine>();
+        WalkControlView(
+            root,
+            WorkspaceObservationMaxVisitedNodes,
+            WorkspaceObservationMaxDepth,
+            WorkspaceObservationMaxMilliseconds,
+            element =>
+            {
+                try
+                {
+                    if (element.Current.ControlType != ControlType.ListItem ||
+                        SafeBoundingRectangle(element) is not { } bounds ||
+                        bounds.Left < paneLeft ||
+                        !IsConversationRegion(bounds, rootRect, composerRect))
+                    {
+                        return true;
+                    }
+                    foreach (var line in SplitContextCandidateLines(element.Current.Name ?? ""))
+                    {
+                        lines.Add(new CapturedContextLine(NormalizeContextLine(line), bounds));
+                    }
+                }
+                catch
+                {
+                    // Message items are recycled while the list scrolls; a vanished one is skipped.
+                }
+                return true;
+            });
+        var visibleLines = lines
+            .Where(line => line.Text.Length > 0)
+            .OrderBy(line => line.Bounds.Top)
+            .ThenBy(line => line.Bounds.Left)
+            .Select(line => line.Text)
+            .Distinct()
+            .ToList();
+        if (visibleLines.Count < 2) return null;
+        return BuildWeChatUiaHybridContext(visibleLines, CaptureChatOcrContext(hwnd, bundleId, recipientName), recipientName);
+    }
     private static bool IsWeChatBundle(string bundleId)
     {
         var normalized = bundleId.Trim().ToLowerInvariant();

@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Windows.Media.Ocr;
 using WinRT.Interop;
-using static MelsaTra.UiaNative;
 
 namespace MelsaTra;
 

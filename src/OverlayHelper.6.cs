@@ -420,6 +420,31 @@ namespace MelsaTra
             return Math.Max(0, height - composerHeight);
         }
 
+        // The chat pane starts after the navigation rail and the chat list. Overshooting only
+        // trims the avatar margin of incoming bubbles, while falling short would read chat-list
+        // previews as messages, so the fractions err wide. Both floors keep a 180 px pane inside a
+        // 360 px window, and the width fraction keeps it inside any wider one.
+        internal static int ComputeWeChatChatLeftInset(int width)
+        {
+            if (width <= 0) return 0;
+            // At width 800 this is 320, about WeChat's 60 px rail plus its 250 px list.
+            return Math.Min(320, Math.Max(160, width * 2 / 5));
+        }
+
+        internal static int ComputeWhatsAppChatLeftInset(int width)
+        {
+            if (width <= 0) return 0;
+            // At width 1200 this is 460, about WhatsApp's 64 px rail plus its resizable list.
+            return Math.Min(460, Math.Max(150, width * 2 / 5));
+        }
+
+        internal static int ComputeWeChatChatCaptureHeight(int height)
+        {
+            // Below the 72 px title and contact header and above the composer, which takes a
+            // quarter of the height within 110..170 px, as CaptureWeChatOcrContext cuts it.
+            return Math.Max(0, height - 72 - Math.Min(170, Math.Max(110, height / 4)));
+        }
+
         internal static ComposerCaptureRegion? ResolveComposerCaptureRegion(PasteTarget target, int width, int height)
         {
             if (IsOutlookBundle(target.BundleId))

@@ -242,7 +242,7 @@ namespace MelsaTra
             Emit(new
             {
                 type = "permission_status",
-                hotkeyReady = true,
+                hotkeyReady,
                 insertionReady = true,
                 captureReady = VoiceInputRuntimeCapability.IsReady(hotkeyReady),
                 screenCaptureStatus = WindowsGraphicsCapture.ScreenCaptureReadiness(),
@@ -361,11 +361,11 @@ namespace MelsaTra
             double Confidence);
 
         internal sealed partial record ConversationSnapshot(
-            string AppKind,
             string Source,
+            string? RecipientName,
             IReadOnlyList<ConversationMessage> Messages,
             double Confidence,
-            IReadOnlyList<string> Diagnostics,
-            IReadOnlyList<string> Skipped);
+            IReadOnlyList<string> RejectedLines,
+            IReadOnlyList<string> QualityReasons);
     }
 }

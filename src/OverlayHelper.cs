@@ -52,7 +52,7 @@ internal sealed partial class OverlayHelper
     private readonly bool acceptanceSafeModeLatched;
     private Config config;
     private long suppressHotkeysUntil;
-    private (string, string)? hotkeyCapture;
+    private (string Feature, string CaptureId)? hotkeyCapture;
     private readonly Dictionary<string, PasteTarget> pasteTargets = [];
     private readonly Dictionary<string, NativePoint> requestAnchors = [];
     private long cursorCaptureGeneration;
@@ -119,7 +119,7 @@ internal sealed partial class OverlayHelper
             return;
         }
 
-        _ = Task.Run(ReadCommandsLoop);
+        _ = Task.Run(ReadCommandsAsync);
         Emit(new { @event = "ready", version = Version });
         if (IsSyntheticInputEnabled())
         {

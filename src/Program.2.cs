@@ -19,7 +19,7 @@ internal sealed partial class OverlayHelper {
     private static VisualTriggerPreparation BareVisualTriggerPreparation(TriggerSeed seed) {
         return new VisualTriggerPreparation(
             null,
-            new PasteTarget(seed.Hwnd, seed.Pid, seed.BundleId, null, IntPtr.Zero, seed.Point),
+            new PasteTarget(seed.Hwnd, seed.Pid, seed.BundleId, null, IntPtr.Zero, seed.Point, ShouldClickBeforePaste(seed.BundleId)),
             null,
             new CapturedContext(null, "unknown", null, null),
             null,
@@ -442,13 +442,13 @@ internal sealed partial class OverlayHelper {
                 // Skip focus that belongs to this helper's own windows.
                 if (focused is not null && focused.Current.ProcessId != Environment.ProcessId) {
                     AddElementText(focused, pieces);
-                    WalkAutomation(focused, pieces, ref nodeCount, 0, max: 180, maxDepth: 8);
+                    WalkAutomation(focused, pieces, ref nodeCount, 0, maxSeen: 180, maxDepth: 8);
                 }
             } catch {
                 // Some apps deny focused-element inspection even when normal tree walking works.
             }
 
-            WalkAutomation(root, pieces, ref nodeCount, 0, max: 180, maxDepth: 8);
+            WalkAutomation(root, pieces, ref nodeCount, 0, maxSeen: 180, maxDepth: 8);
             var pageText = string.Join("\n", pieces).Replace("\r", "").Trim();
             EmitCaptureDebug("context_capture_uia", pageText);
             var screenUsefulContext = PrepareCapturedContextForModel(pageText, bundleId, recipientName);
@@ -746,6 +746,78 @@ internal sealed partial class OverlayHelper {
                 new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit)
             );
             return ExtractWeChatRecipientName(edit?.Current.Name);
+        } catch {
+            return null;
+        }
+    }
+
+    private static string? CaptureWhatsAppRecipientFromFocus() {
+        try {
+            return ExtractWhatsAppRecipientName(AutomationElement.FocusedElement?.Current.Name ?? "");
+        } catch {
+            return null;
+        }
+    }
+
+    private static string? CaptureWhatsAppRecipientFromTree(IntPtr hwnd) {
+        try {
+            var edits = AutomationElement.FromHandle(hwnd)?.FindAll(
+                TreeScope.Descendants,
+                new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Edit)
+            );
+            if (edits is null) {
+                return null;
+            }
+            // WhatsApp's first Edit is the chat search box; the composer, whose name carries the
+            // recipient, comes later.
+            foreach (AutomationElement edit in edits) {
+                if (ExtractWhatsAppRecipientName(edit.Current.Name ?? "") is { } recipient) {
+                    return recipient;
+                }
+            }
+            return null;
+        } catch {
+            return null;
+        }
+    }
+
+    // WeChat's contact header fills the 72 px above its message pane.
+    private static string? CaptureWeChatRecipientFromOcrHeader(IntPtr hwnd) =>
+        CaptureChatRecipientFromOcrHeader(hwnd, "weixin.exe", ComputeWeChatChatLeftInset, _ => 72);
+
+    // WhatsApp's title bar and contact header fill the band its message pane starts below.
+    private static string? CaptureWhatsAppRecipientFromOcrHeader(IntPtr hwnd) =>
+        CaptureChatRecipientFromOcrHeader(hwnd, "whatsapp.exe", ComputeWhatsAppChatLeftInset, height => Math.Min(96, Math.Max(64, height / 9)));
+
+    /// <summary>
+    /// The contact name read by OCR from the header strip over the chat pane: the first line that
+    /// survives the chat-UI filters (app names, window chrome, dates) and reads as a name. Null on
+    /// any failure; the name is never logged.
+    /// </summary>
+    private static string? CaptureChatRecipientFromOcrHeader(
+        IntPtr hwnd,
+        string bundleId,
+        Func<int, int> leftInset,
+        Func<int, int> headerHeight
+    ) {
+        try {
+            if (!NativeMethods.GetWindowRect(hwnd, out var windowRect)) {
+                return null;
+            }
+            var width = windowRect.Right - windowRect.Left;
+            var height = windowRect.Bottom - windowRect.Top;
+            if (width < 360 || height < 260) {
+                return null;
+            }
+            var left = leftInset(width);
+            var right = Math.Min(32, Math.Max(12, width / 40));
+            var text = CaptureOcrRegion(hwnd, left, 0, width - left - right, headerHeight(height));
+            if (string.IsNullOrWhiteSpace(text)) {
+                return null;
+            }
+            return SplitContextCandidateLines(text)
+                .Select(NormalizeContextLine)
+                .FirstOrDefault(line => IsLikelyConversationContextLine(line, bundleId, "") && IsLikelyRecipientName(line));
         } catch {
             return null;
         }
