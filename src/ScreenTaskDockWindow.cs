@@ -107,7 +107,7 @@ internal sealed class ScreenTaskDockWindow : NoActivateWindow
         var typing = proposed || command.Phase == "empty";
         if (typing)
         {
-            panel.Children.Add(TextLine("Or tell Welravik what to do:", 10, DockSecondaryBrush, top: 10));
+            panel.Children.Add(TextLine("Or say what to do:", 10, DockSecondaryBrush, top: 10));
             instructionBox = new TextBox
             {
                 MinHeight = 28,
