@@ -21,10 +21,12 @@ public class OverlayModelsTests
         Assert.Equal(("execute", "Execute"), (model.PrimaryAction, model.PrimaryButtonLabel));
     }
 
-    [Fact]
-    public void AnchorMissingACoordinatePlacesItAtZero()
+    [Theory]
+    [InlineData("""{"anchor":{"x":10}}""")]
+    [InlineData("""{"anchor":{"x":10,"y":"5"}}""")]
+    public void AnchorMissingOrNonNumericCoordinatePlacesItAtZero(string command)
     {
-        Assert.Equal(new NativePoint(10, 0), FlowModel.FromJson(Json("""{"anchor":{"x":10}}""")).Anchor);
+        Assert.Equal(new NativePoint(10, 0), FlowModel.FromJson(Json(command)).Anchor);
     }
 
     [Theory]
