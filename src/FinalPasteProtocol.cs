@@ -36,7 +36,7 @@ internal static class FinalPasteProtocol
         "attachment_count"
     ];
 
-    private static readonly Regex Hex64 = new("^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
+    internal static readonly Regex Hex64 = new("^[0-9a-f]{64}$", RegexOptions.CultureInvariant);
     private static readonly Regex FailureCode = new("^[a-z0-9][a-z0-9._:-]{0,127}$", RegexOptions.CultureInvariant);
     private static readonly Regex Hwnd = new("^0x[0-9A-Fa-f]{1,16}$", RegexOptions.CultureInvariant);
     private static readonly Regex CanonicalTimestamp = new(
@@ -641,7 +641,7 @@ internal static class FinalPasteProtocol
             new FinalPasteWindowsControl(fingerprint, controlType));
     }
 
-    private static bool HasExactKeys(JsonElement value, IEnumerable<string> keys)
+    internal static bool HasExactKeys(JsonElement value, IEnumerable<string> keys)
     {
         if (value.ValueKind != JsonValueKind.Object)
         {
@@ -719,7 +719,7 @@ internal static class FinalPasteProtocol
         return valid ? item : null;
     }
 
-    private static int? PositiveInt(JsonElement value, string key)
+    internal static int? PositiveInt(JsonElement value, string key)
     {
         // Numbers with fractions or outside the Int32 range fail TryGetInt32 and are rejected, not
         // truncated.
@@ -731,7 +731,7 @@ internal static class FinalPasteProtocol
                 : null;
     }
 
-    private static int? NonNegativeInt(JsonElement value, string key)
+    internal static int? NonNegativeInt(JsonElement value, string key)
     {
         return value.TryGetProperty(key, out var property) &&
             property.ValueKind == JsonValueKind.Number &&

@@ -60,32 +60,28 @@ namespace MelsaTra
             "source_observation"
         ];
 
-        private static readonly System.Text.RegularExpressions.Regex Hex64 =
-            new("^[0-9a-f]{64}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-
         internal static bool TryParse(
             JsonElement command,
             string platform,
             out ActiveWindowLocalOcrCommand? parsed)
         {
             parsed = null;
-            if (!HasExactKeys(command, CommandKeys) ||
-                !TryString(command, "request_id", 512, out var requestId) ||
-                !TryString(command, "grant_id", 512, out var grantId) ||
-                !TryString(command, "app_id", 512, out var appId) ||
-                !TryInt(command, "process_id", out var processId) || processId <= 0 ||
-                !TryString(command, "window_ref", 512, out var windowRef) ||
-                !TryString(command, "surface_id", 512, out var surfaceId) ||
-                !TryString(command, "surface_version", 512, out var surfaceVersion) ||
+            if (!FinalPasteProtocol.HasExactKeys(command, CommandKeys) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "request_id", 512, out var requestId) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "grant_id", 512, out var grantId) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "app_id", 512, out var appId) ||
+                FinalPasteProtocol.PositiveInt(command, "process_id") is not { } processId ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "window_ref", 512, out var windowRef) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "surface_id", 512, out var surfaceId) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "surface_version", 512, out var surfaceVersion) ||
                 !TryBounds(command.GetProperty("surface_bounds"), out var bounds) ||
-                !TryString(command, "title_label", 1024, out var titleLabel) ||
-                !TryString(command, "source_observation_fingerprint", 64, out var fingerprint) ||
-                !Hex64.IsMatch(fingerprint) ||
-                !TryInt(command, "source_secure_fields_removed", out var secureFieldsRemoved) ||
-                secureFieldsRemoved < 0 ||
-                !TryString(command, "granted_at", 64, out var grantedText) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "title_label", 1024, out var titleLabel) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "source_observation_fingerprint", 64, out var fingerprint) ||
+                !FinalPasteProtocol.Hex64.IsMatch(fingerprint) ||
+                FinalPasteProtocol.NonNegativeInt(command, "source_secure_fields_removed") is not { } secureFieldsRemoved ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "granted_at", 64, out var grantedText) ||
                 !FinalPasteProtocol.TryTimestamp(grantedText, out var grantedAt) ||
-                !TryString(command, "expires_at", 64, out var expiresText) ||
+                !ScreenTaskDockProtocol.TryBoundedString(command, "expires_at", 64, out var expiresText) ||
                 !FinalPasteProtocol.TryTimestamp(expiresText, out var expiresAt) ||
                 grantedAt >= expiresAt)
             {
@@ -104,8 +100,7 @@ namespace MelsaTra
                 !JsonString(scope, "windowRef", windowRef) ||
                 !source.TryGetProperty("security", out var security) ||
                 security.ValueKind != JsonValueKind.Object ||
-                !TryInt(security, "secureFieldsRemoved", out var sourceSecure) ||
-                sourceSecure != secureFieldsRemoved ||
+                FinalPasteProtocol.NonNegativeInt(security, "secureFieldsRemoved") != secureFieldsRemoved ||
                 !source.TryGetProperty("surfaces", out var surfaces) ||
                 surfaces.ValueKind != JsonValueKind.Array ||
                 !surfaces.EnumerateArray().Any(surface =>
@@ -114,7 +109,7 @@ namespace MelsaTra
                     JsonString(surface, "version", surfaceVersion) &&
                     JsonString(surface, "appId", appId) &&
                     JsonString(surface, "windowRef", windowRef) &&
-                    TryInt(surface, "processId", out var surfacePid) && surfacePid == processId &&
+                    FinalPasteProtocol.PositiveInt(surface, "processId") == processId &&
                     surface.TryGetProperty("bounds", out var surfaceBounds) &&
                     TryBounds(surfaceBounds, out var observedBounds) && observedBounds == bounds))
             {
@@ -230,34 +225,6 @@ namespace MelsaTra
             };
         }
 
-        private static bool HasExactKeys(JsonElement value, IReadOnlyCollection<string> keys)
-        {
-            if (value.ValueKind != JsonValueKind.Object)
-            {
-                return false;
-            }
-
-            // A repeated name would let one key stand for two, so names must be distinct as well.
-            var names = value.EnumerateObject().Select(property => property.Name).ToList();
-            return names.Count == keys.Count &&
-                names.Distinct(StringComparer.Ordinal).Count() == names.Count &&
-                names.All(keys.Contains);
-        }
-
-        private static bool TryString(JsonElement value, string key, int maximumLength, out string text)
-        {
-            text = string.Empty;
-            if (!value.TryGetProperty(key, out var property) ||
-                property.ValueKind != JsonValueKind.String ||
-                !ScreenTaskDockProtocol.IsBoundedNonEmpty(property.GetString(), maximumLength))
-            {
-                return false;
-            }
-
-            text = property.GetString()!;
-            return true;
-        }
-
         private static bool JsonString(JsonElement value, string key, string expected)
         {
             return value.TryGetProperty(key, out var property) &&
@@ -265,18 +232,10 @@ namespace MelsaTra
                 string.Equals(property.GetString(), expected, StringComparison.Ordinal);
         }
 
-        private static bool TryInt(JsonElement value, string key, out int number)
-        {
-            number = 0;
-            return value.TryGetProperty(key, out var property) &&
-                property.ValueKind == JsonValueKind.Number &&
-                property.TryGetInt32(out number);
-        }
-
         private static bool TryBounds(JsonElement value, out WindowsObservationBounds bounds)
         {
             bounds = default;
-            if (!HasExactKeys(value, ["x", "y", "width", "height"]) ||
+            if (!FinalPasteProtocol.HasExactKeys(value, ["x", "y", "width", "height"]) ||
                 !TryFinite(value, "x", out var x) ||
                 !TryFinite(value, "y", out var y) ||
                 !TryFinite(value, "width", out var width) ||

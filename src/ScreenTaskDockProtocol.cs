@@ -331,7 +331,7 @@ internal static class ScreenTaskDockProtocol
     return true;
   }
 
-  private static bool TryBoundedString(
+  internal static bool TryBoundedString(
     JsonElement objectValue,
     string propertyName,
     int maximumLength,
