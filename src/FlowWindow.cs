@@ -22,6 +22,12 @@ internal sealed class FlowWindow : NoActivateWindow
         this.emit = emit;
         this.copy = copy;
         this.allowsEffect = allowsEffect;
+        // Every way the flow goes away (escape, dismiss, hide_flow, a paste) ends an inline edit's
+        // focus mode.
+        IsVisibleChanged += (_, _) =>
+        {
+            if (!IsVisible) EndKeyboardFocusModeAndRestoreForeground();
+        };
     }
 
     public void ShowFlow(FlowModel model)
@@ -30,6 +36,7 @@ internal sealed class FlowWindow : NoActivateWindow
         // never inherits half-typed text.
         current = model;
         isEditing = false;
+        EndKeyboardFocusModeAndRestoreForeground();
         editBox = null;
         RenderFlow(model);
         MoveNear(model.Anchor);
@@ -137,6 +144,7 @@ internal sealed class FlowWindow : NoActivateWindow
             actions.Children.Add(FlowButton("Cancel", "Esc", FlowButtonKind.Ghost, () =>
             {
                 isEditing = false;
+                EndKeyboardFocusModeAndRestoreForeground();
                 RenderFlow(model);
             }));
             actions.Children.Add(FlowButton("Apply edit", "Enter", FlowButtonKind.Primary, () => SubmitInlineEdit(model), new Thickness(8, 0, 0, 0)));
@@ -322,6 +330,9 @@ internal sealed class FlowWindow : NoActivateWindow
             return;
         }
         isEditing = true;
+        // The window takes no activation on click, so the edit box would never see keystrokes
+        // without focus mode.
+        BeginKeyboardFocusMode();
         RenderFlow(current);
     }
 
@@ -344,6 +355,7 @@ internal sealed class FlowWindow : NoActivateWindow
         // The window is not hidden and not re-rendered here, so the edit box stays on screen until
         // the host shows a new flow.
         isEditing = false;
+        EndKeyboardFocusModeAndRestoreForeground();
         emit(new
         {
             type = "flow_action",

@@ -17,6 +17,7 @@ internal abstract class NoActivateWindow : Window
     private const int MaNoActivate = 3;
 
     private bool keyboardFocusMode;
+    private nint foregroundBeforeFocusMode;
     private bool computerUseDebugSurface;
 
     protected bool KeyboardFocusModeActive => keyboardFocusMode;
@@ -110,6 +111,7 @@ internal abstract class NoActivateWindow : Window
     {
         var hwnd = new WindowInteropHelper(this).Handle;
         if (hwnd == IntPtr.Zero) return;
+        if (!keyboardFocusMode) foregroundBeforeFocusMode = NativeMethods.GetForegroundWindow();
         var ex = NativeMethods.GetWindowLong(hwnd, NativeMethods.GwlExStyle);
         NativeMethods.SetWindowLong(hwnd, NativeMethods.GwlExStyle, ex & ~NativeMethods.WsExNoActivate);
         keyboardFocusMode = true;
@@ -132,6 +134,17 @@ internal abstract class NoActivateWindow : Window
         }
         keyboardFocusMode = false;
         ShowActivated = false;
+    }
+
+    /// <summary>
+    /// Ends focus mode and brings back the window that was in front when it began, so typing in
+    /// the overlay does not leave this helper as the foreground app.
+    /// </summary>
+    protected void EndKeyboardFocusModeAndRestoreForeground()
+    {
+        if (!keyboardFocusMode) return;
+        EndKeyboardFocusMode();
+        if (foregroundBeforeFocusMode != IntPtr.Zero) NativeMethods.ForceForegroundWindow(foregroundBeforeFocusMode);
     }
 
     /// <summary>

@@ -687,7 +687,8 @@ internal sealed partial class OverlayHelper
     {
       // Audio level is optional, but when present it must be a finite number from 0 to 1;
       // out-of-range values reject the whole update rather than being clamped.
-      if (!levelValue.TryGetDouble(out double bridgedLevel) || !double.IsFinite(bridgedLevel) ||
+      if (levelValue.ValueKind != JsonValueKind.Number ||
+          !levelValue.TryGetDouble(out double bridgedLevel) || !double.IsFinite(bridgedLevel) ||
           bridgedLevel < 0 || bridgedLevel > 1)
       {
         EmitLog("warn", "dictation_state_rejected invalid_audio_level");

@@ -86,9 +86,7 @@ namespace MelsaTra {
             var items = new List<ProgressItem>();
             foreach (var item in p.EnumerateArray()) {
                 double? progress = null;
-                // TryGetDouble throws when the value is not a JSON number, so a string or null
-                // "progress" aborts parsing of the whole list instead of leaving progress null.
-                if (item.TryGetProperty("progress", out var pp) && pp.TryGetDouble(out var pd)) progress = pd;
+                if (item.TryGetProperty("progress", out var pp) && pp.ValueKind == JsonValueKind.Number && pp.TryGetDouble(out var pd)) progress = pd;
                 // Each item without an id gets a fresh random id, so repeated updates for it never
                 // share one.
                 items.Add(new ProgressItem(item.String("id") ?? Guid.NewGuid().ToString("N"), item.String("title") ?? "Action",

@@ -409,7 +409,7 @@ internal sealed partial class OverlayHelper
             return false;
         }
 
-        (string, string) requestId = hotkeyCapture.Value;
+        (string Feature, string CaptureId) capture = hotkeyCapture.Value;
         hotkeyCapture = null;
         // This blocks double-press recognition for one double-press window and drops pending first
         // presses. Recording a shortcut then never also fires it.
@@ -417,8 +417,8 @@ internal sealed partial class OverlayHelper
         Emit(new
         {
             @event = "hotkey_captured",
-            requestId = requestId.Item1,
-            shortcutId = requestId.Item2,
+            requestId = capture.CaptureId,
+            shortcutId = capture.Feature,
             hotkey,
         });
         return true;

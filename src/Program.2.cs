@@ -382,7 +382,7 @@ internal sealed partial class OverlayHelper {
                className.Equals("Chrome_RenderWidgetHostHWND", StringComparison.OrdinalIgnoreCase);
     }
 
-    private bool IsAllowed(string bundleId) => true;
+    private bool IsAllowed(string bundleId) => allowlist.Contains(bundleId);
 
     private void AddAllowlistAlias(string value) {
         var trimmed = value.Trim();

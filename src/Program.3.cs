@@ -283,6 +283,17 @@ internal sealed partial class OverlayHelper
         var title = NativeMethods.GetWindowTitle(hwnd);
         var process = GetProcessName((uint)pid);
         var bundleId = ResolveBundleId(hwnd, process, title);
+        if (IsOutlookBundle(bundleId))
+        {
+            // Outlook is captured as the trigger captured it: in its composer region, with the
+            // composer's own recipient, so an unchanged window gives the same descriptor.
+            var target = CapturePasteTarget(hwnd, pid, NativeMethods.GetCursorPoint(), bundleId, false);
+            var (outlookRecipient, outlookContext) = CapturePasteTargetConversation(target with
+            {
+                ComposerRegion = target.ComposerRegion ?? CaptureVisibleOutlookComposerRegion(hwnd, target.FocusedElement)
+            });
+            return WindowsFinalPasteDestinationAdapter.Capture(hwnd, pid, executable, title, outlookRecipient, outlookContext);
+        }
         var recipient = CaptureRecipientName(hwnd, bundleId, title);
         var context = CaptureContext(hwnd, bundleId, recipient).Text;
         return WindowsFinalPasteDestinationAdapter.Capture(hwnd, pid, executable, title, recipient, context);

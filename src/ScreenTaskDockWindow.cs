@@ -35,7 +35,7 @@ internal sealed class ScreenTaskDockWindow : NoActivateWindow
     {
         current = command;
         editingCandidateId = null;
-        EndKeyboardFocusMode();
+        EndKeyboardFocusModeAndRestoreForeground();
         Render(command);
         // The command carries no anchor, so the dock sits at the top right of the work area, clear
         // of the taskbar and of the progress window at the bottom right.
@@ -199,7 +199,7 @@ internal sealed class ScreenTaskDockWindow : NoActivateWindow
         if (editingCandidateId is not null) EmitAction("select", editingCandidateId, text);
         else EmitAction("instruct", objectiveOverride: text);
         editingCandidateId = null;
-        EndKeyboardFocusMode();
+        EndKeyboardFocusModeAndRestoreForeground();
     }
 
     private void EmitAction(string action, string? candidateId = null, string? objectiveOverride = null)
@@ -219,7 +219,7 @@ internal sealed class ScreenTaskDockWindow : NoActivateWindow
         current = null;
         instructionBox = null;
         editingCandidateId = null;
-        EndKeyboardFocusMode();
+        EndKeyboardFocusModeAndRestoreForeground();
         Content = null;
         Hide();
     }

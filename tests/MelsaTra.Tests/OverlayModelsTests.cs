@@ -47,7 +47,7 @@ public class OverlayModelsTests
     [Fact]
     public void ProgressItemsFillMissingFieldsAndGiveEachAnIdOfItsOwn()
     {
-        var items = Json("""{"items":[{"title":"Sync","state":"done","progress":0.5},{"id":"b"},{}]}""").ProgressItems("items");
+        var items = Json("""{"items":[{"title":"Sync","state":"done","progress":0.5},{"id":"b","progress":null},{}]}""").ProgressItems("items");
 
         Assert.Equal(("Sync", "done", 0.5), (items[0].Title, items[0].State, items[0].Progress));
         Assert.Equal(new ProgressItem("b", "Action", "running", null), items[1]);
