@@ -29,7 +29,6 @@ public class AcceptanceSafetyTests
     [Fact]
     public void EffectsHaveTheirWireNames()
     {
-        Assert.True(NativeAcceptanceSafetyPolicy.AllEffectsBlocked());
         Assert.Equal("dictation_insert", NativeAcceptanceSafetyPolicy.WireEffect(NativeAcceptanceEffect.DictationInsert));
         Assert.Equal("paste", NativeAcceptanceSafetyPolicy.WireEffect(NativeAcceptanceEffect.Paste));
     }

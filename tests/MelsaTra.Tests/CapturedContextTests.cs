@@ -64,15 +64,15 @@ public class CapturedContextTests
     }
 
     [Theory]
-    [InlineData("uia", "Them: hi there\nYou: hello", "Alice", "strong", 0.9, "")]
-    [InlineData("ocr", "hi there", "Alice", "medium", 0.6, "speaker_attribution_missing")]
-    [InlineData("ocr", " ", null, "weak", 0.0, "conversation_text_missing,active_conversation_missing")]
-    public void TextEvidenceGradesByMissingParts(string source, string text, string? recipient, string status, double confidence, string reasons)
+    [InlineData("uia", "Them: hi there\nYou: hello", "Alice", "strong", 0.9, "", null)]
+    [InlineData("ocr", "hi there", "Alice", "medium", 0.6, "speaker_attribution_missing", "windows_graphics_capture")]
+    [InlineData("ocr", " ", null, "weak", 0.0, "conversation_text_missing,active_conversation_missing", "windows_graphics_capture")]
+    public void TextEvidenceGradesByMissingParts(string source, string text, string? recipient, string status, double confidence, string reasons, string? captureMode)
     {
         var evidence = JsonSerializer.SerializeToElement(OverlayHelper.BuildTextContextEvidenceWireObject(source, text, recipient, true));
         Assert.Equal(status, evidence.GetProperty("evidence_status").GetString());
         Assert.Equal(confidence, evidence.GetProperty("evidence_confidence").GetDouble());
         Assert.Equal(reasons, string.Join(',', evidence.GetProperty("diagnostic_reason_codes").EnumerateArray().Select(code => code.GetString())));
-        Assert.Equal(source == "ocr" ? "windows_graphics_capture" : null, evidence.GetProperty("capture_mode").GetString());
+        Assert.Equal(captureMode, evidence.GetProperty("capture_mode").GetString());
     }
 }

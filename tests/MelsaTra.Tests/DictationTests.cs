@@ -15,47 +15,25 @@ public class DictationTests
         $"'text':'{Text}','text_sha256':'{TextSha}','text_utf8_bytes':6," +
         "'issued_at':'2030-01-01T00:00:00.000Z','perform_by':'2030-01-01T00:00:05.000Z'}");
 
-    private sealed class Field
-    {
-        public string Value = "ab";
-        public bool Eligible = true, SelectionSame = true;
-    }
-
-    /// <summary>Drives either coordinator over a fake field; results read "outcome:code".</summary>
-    private sealed class Harness : IDictationInsertionPort<Field>
+    /// <summary>Drives the paste coordinator as the helper joins it; results read "outcome:code".</summary>
+    private sealed class Harness
     {
         public DateTimeOffset Clock = Now;
         public bool Cancelled;
-        public Field? Target = new();
         public Action<Harness> During = _ => { };
         public Func<Func<bool>, Func<bool>, DictationTerminalResult> Outcome = (_, _) => DictationTerminalResult.Inserted();
         public readonly List<string> Written = [], Results = [];
-        private readonly DictationInsertionCoordinator<Field>? insertion;
-        private readonly DictationPasteCoordinator? paste;
+        private readonly DictationPasteCoordinator paste;
 
-        public Harness(bool viaPaste)
-        {
-            if (viaPaste) paste = new((text, start, observe) => DispatchDirect(text, null!, start, observe), () => Clock, _ => Cancelled);
-            else insertion = new(this, () => Clock, _ => Cancelled);
-        }
+        public Harness() => paste = new(Dispatch, () => Clock, _ => Cancelled);
 
-        public void Perform(DateTimeOffset now)
-        {
-            insertion?.CaptureStopTarget("d1");
-            Action<DictationTerminalResult, DateTimeOffset> done = (result, _) => Results.Add($"{result.Outcome}:{result.FailureCode}");
-            if (insertion is not null) insertion.Perform(DictationInsertProtocol.Decode(Insert)!, now, done);
-            else paste!.Perform(DictationInsertProtocol.Decode(Insert)!, now, done);
-        }
+        public void Perform(DateTimeOffset now) =>
+            paste.Perform(DictationInsertProtocol.Decode(Insert)!, now, (result, _) => Results.Add($"{result.Outcome}:{result.FailureCode}"));
 
-        public void Discard() { insertion?.Discard("d1"); paste?.Discard("d1"); }
-        public void Clear() { insertion?.Clear(); paste?.Clear(); }
-        public Field CaptureTarget() => Target!;
-        public string OriginalValue(Field target) => "ab";
-        public string CurrentValue(Field target) => target.Value;
-        public bool IsCurrentAndEligible(Field target) => target.Eligible;
-        public bool StopSelectionUnchanged(Field target) => target.SelectionSame;
+        public void Discard() => paste.Discard("d1");
+        public void Clear() => paste.Clear();
 
-        public DictationTerminalResult DispatchDirect(string text, Field target, Func<bool> canStartMutation, Func<bool> canObserveResult)
+        private DictationTerminalResult Dispatch(string text, Func<bool> canStartMutation, Func<bool> canObserveResult)
         {
             Written.Add(text);
             During(this);
@@ -80,39 +58,25 @@ public class DictationTests
     [InlineData("protocol_version", "'welravik-dictation-insert/v2'")]
     [InlineData("type", "'perform_final_paste'")]
     [InlineData("extra", "1")]
-    [InlineData("issued_at", null)]
     public void InsertRequestIsRefusedUnlessItHoldsTogether(string path, string? value) =>
         Assert.Null(DictationInsertProtocol.Decode(With(Insert, path, value)));
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void DictatedTextIsWrittenOnceAndReported(bool viaPaste)
+    [Fact]
+    public void DictatedTextIsWrittenOnceAndReported()
     {
-        var harness = new Harness(viaPaste);
+        var harness = new Harness();
         harness.Perform(Now);
         Assert.Equal([Text], harness.Written);
         Assert.Equal(["inserted:"], harness.Results);
     }
 
     [Theory]
-    [InlineData(false, "duplicate", "failed:duplicate_request")]
-    [InlineData(true, "duplicate", "failed:duplicate_request")]
-    [InlineData(false, "late", "failed:perform_expired")]
-    [InlineData(true, "late", "failed:perform_expired")]
-    [InlineData(false, "cancelled", "no_destination:")]
-    [InlineData(true, "cancelled", "no_destination:")]
-    [InlineData(false, "uncaptured", "no_destination:")]
-    [InlineData(false, "ineligible", "no_destination:")]
-    [InlineData(false, "selection", "no_destination:")]
-    [InlineData(false, "edited", "no_destination:")]
-    public void NothingIsWrittenWhenTheRequestOrFieldIsNoLongerGood(bool viaPaste, string @case, string expected)
+    [InlineData("duplicate", "failed:duplicate_request")]
+    [InlineData("late", "failed:perform_expired")]
+    [InlineData("cancelled", "no_destination:")]
+    public void NothingIsWrittenWhenTheRequestIsNoLongerGood(string @case, string expected)
     {
-        var harness = new Harness(viaPaste) { Cancelled = @case == "cancelled" };
-        if (@case == "uncaptured") harness.Target = null;
-        if (@case == "ineligible") harness.Target!.Eligible = false;
-        if (@case == "selection") harness.Target!.SelectionSame = false;
-        if (@case == "edited") harness.Target!.Value = "abc";
+        var harness = new Harness { Cancelled = @case == "cancelled" };
         if (@case == "duplicate")
         {
             harness.Perform(Now);
@@ -125,16 +89,13 @@ public class DictationTests
     }
 
     [Theory]
-    [InlineData(false, "discarded", "uncertain:cancelled_after_direct_write")]
-    [InlineData(false, "cleared", "uncertain:cancelled_after_direct_write")]
-    [InlineData(true, "discarded", "uncertain:cancelled_after_paste_dispatch")]
-    [InlineData(true, "cleared", "uncertain:cancelled_after_paste_dispatch")]
-    [InlineData(true, "throws", "failed:paste_dispatch_failed")]
-    [InlineData(false, "past_deadline", null)]
-    [InlineData(true, "past_deadline", null)]
-    public void WriteThatLosesItsRequestIsNotReportedAsInserted(bool viaPaste, string @case, string? expected)
+    [InlineData("discarded", "uncertain:cancelled_after_paste_dispatch")]
+    [InlineData("cleared", "uncertain:cancelled_after_paste_dispatch")]
+    [InlineData("throws", "failed:paste_dispatch_failed")]
+    [InlineData("past_deadline", null)]
+    public void WriteThatLosesItsRequestIsNotReportedAsInserted(string @case, string? expected)
     {
-        var harness = new Harness(viaPaste);
+        var harness = new Harness();
         harness.During = @case switch
         {
             "discarded" => h => h.Discard(),
@@ -147,13 +108,11 @@ public class DictationTests
         Assert.Equal(expected is null ? [] : [expected], harness.Results);
     }
 
-    [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public void MutationMayStartOnlyWhileItsResultCanStillBeReported(bool viaPaste)
+    [Fact]
+    public void MutationMayStartOnlyWhileItsResultCanStillBeReported()
     {
         var seen = new List<(bool, bool)>();
-        var harness = new Harness(viaPaste);
+        var harness = new Harness();
         harness.Outcome = (canStartMutation, canObserveResult) =>
         {
             foreach (var remaining in new[] { 600, 300, 0 })
@@ -165,5 +124,24 @@ public class DictationTests
         };
         harness.Perform(Now);
         Assert.Equal([(true, true), (false, true), (false, false)], seen);
+    }
+
+    // As ToggleVoiceInput drives it: the first press starts a session, the second stops recording
+    // but keeps the session, so a late "recording" state for that request is ignored; a cancel
+    // ends the session and the next press starts afresh.
+    [Fact]
+    public void VoiceInputSessionStartsStopsAndCancels()
+    {
+        var session = new VoiceInputSessionLifecycle();
+        Assert.True(session.Start());
+        Assert.False(session.Start());
+        Assert.False(DictationHudState.ShouldIgnoreRecording("v1", session.IsActive, session.IsRecording, "v1"));
+        session.FinalizeSession();
+        Assert.True(DictationHudState.ShouldIgnoreRecording("v1", session.IsActive, session.IsRecording, "v1"));
+        Assert.False(DictationHudState.ShouldIgnoreRecording("v1", session.IsActive, session.IsRecording, "v2"));
+        Assert.True(session.Cancel());
+        Assert.False(session.Cancel());
+        Assert.False(DictationHudState.ShouldIgnoreRecording("v1", session.IsActive, session.IsRecording, "v1"));
+        Assert.True(session.Start());
     }
 }

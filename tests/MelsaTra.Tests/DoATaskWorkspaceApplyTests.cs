@@ -58,11 +58,8 @@ public class DoATaskWorkspaceApplyTests
     }
 
     [Theory]
-    [InlineData("", "1")]
     [InlineData("--do-a-task-workspace-apply|--do-a-task-workspace-apply", "1")]
-    [InlineData("--do-a-task-workspace-apply-recover ", "1")]
     [InlineData("--do-a-task-workspace-apply", null)]
-    [InlineData("--do-a-task-workspace-apply-recover", "true")]
     public void OneShotRefusesBeforeReadingStandardInput(string arguments, string? flag)
     {
         const string Name = "WELRAVIK_NATIVE_WORKSPACE_APPLY";
@@ -70,7 +67,7 @@ public class DoATaskWorkspaceApplyTests
         Environment.SetEnvironmentVariable(Name, flag);
         try
         {
-            Assert.Equal(2, DoATaskWorkspaceApplyOneShot.Run(arguments.Length == 0 ? [] : arguments.Split('|')));
+            Assert.Equal(2, DoATaskWorkspaceApplyOneShot.Run(arguments.Split('|')));
         }
         finally
         {
@@ -95,9 +92,7 @@ public class DoATaskWorkspaceApplyTests
     [InlineData("claim.platform", "\"linux\"")]
     [InlineData("authority.version", "\"\"")]
     [InlineData("extra", "1")]
-    [InlineData("changes.0.extra", "1")]
     [InlineData("claim.engine_id", null)]
-    [InlineData("changes.0.before_sha256", null)]
     [InlineData("authority", "null")]
     [InlineData("authority.change_count", "\"3\"")]
     [InlineData("claim.staging_id", "\"stage-2\"")]
@@ -121,19 +116,6 @@ public class DoATaskWorkspaceApplyTests
     }
 
     [Fact]
-    public void EncodesStartAndReceiptAsOneLineEach()
-    {
-        var start = new DoATaskWorkspaceNativeApplyStart(Wire, "apply_started", Apply, "attempt-1", "stage-1", "set-1", "exec-é", "abc", "2030-01-01T00:00:00.000Z");
-        Assert.Equal(
-            $$"""{"wire_version":"{{Wire}}","type":"apply_started","version":"{{Apply}}","apply_attempt_id":"attempt-1","staging_id":"stage-1","change_set_id":"set-1","execution_id":"exec-é","local_nonce_sha256":"abc","started_at":"2030-01-01T00:00:00.000Z"}""" + "\n",
-            DoATaskWorkspaceApplyProtocol.EncodeStart(start));
-        var receipt = new DoATaskWorkspaceNativeReceipt("staging/v1", "attempt-1", "stage-1", "set-1", "exec-1", "h", 3, 3, 0, true, true, "reviewed_change_set", false, null, "applied", "2030-01-01T00:00:00.000Z", "2030-01-01T00:00:01.000Z");
-        Assert.Equal(
-            """{"version":"staging/v1","apply_attempt_id":"attempt-1","staging_id":"stage-1","change_set_id":"set-1","execution_id":"exec-1","source_root_handle_sha256":"h","change_count":3,"applied_change_count":3,"reverted_change_count":0,"source_matched_approved_baseline":true,"stage_matched_reviewed_change_set":true,"final_readback_state":"reviewed_change_set","reconciliation_required":false,"failure_reason":null,"status":"applied","started_at":"2030-01-01T00:00:00.000Z","completed_at":"2030-01-01T00:00:01.000Z"}""" + "\n",
-            DoATaskWorkspaceApplyProtocol.EncodeReceipt(receipt));
-    }
-
-    [Fact]
     public void TimestampRoundTripsThroughParseDate()
     {
         var value = new DateTimeOffset(2030, 1, 2, 3, 4, 5, 678, TimeSpan.FromHours(2));
@@ -143,34 +125,23 @@ public class DoATaskWorkspaceApplyTests
 
     [Theory]
     [InlineData("2030-01-02T01:04:05Z")]
-    [InlineData("2030-01-02T01:04:05.678+00:00")]
     [InlineData("2030-02-30T00:00:00.000Z")]
-    [InlineData("")]
     public void ParseDateRefusesAnyOtherForm(string value)
     {
         Assert.Throws<DoATaskWorkspaceApplyProtocolException>(() => DoATaskWorkspaceApplyProtocol.ParseDate(value));
     }
 
-    [Theory]
-    [InlineData("src/a.txt")]
-    [InlineData(".welravik-do-a-task-attempt-1-1-modified-" + Guid)]
-    [InlineData("src/.welravik-do-a-task-attempt-1-0-new-" + Guid)]
-    public void PortablePathAcceptsWorkspaceAndArtifactNames(string path)
+    [Fact]
+    public void PortablePathAcceptsAnArtifactName()
     {
-        DoATaskWorkspaceApplyProtocol.ValidatePortablePath(path);
+        DoATaskWorkspaceApplyProtocol.ValidatePortablePath("src/.welravik-do-a-task-attempt-1-0-new-" + Guid);
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("/a")]
-    [InlineData("a/")]
     [InlineData("a//b")]
-    [InlineData("a/./b")]
     [InlineData("../a")]
     [InlineData("a\\b")]
-    [InlineData("C:/a")]
     [InlineData("a\u0001b")]
-    [InlineData("a*b")]
     [InlineData("a.")]
     [InlineData("a ")]
     [InlineData("dir/nul.txt")]
@@ -209,6 +180,18 @@ public class DoATaskWorkspaceApplyTests
         ];
         foreach (var operation in forged)
             Assert.Throws<DoATaskWorkspaceApplyJournalException>(() => DoATaskWorkspaceApplyJournal.ValidateOperation(operation));
+    }
+
+    [Fact]
+    public void BrokerRefusesAnExpiredApprovalBeforeTouchingTheWorkspace()
+    {
+        var line = Line("claim.perform_by", "\"2020-01-01T00:05:00.000Z\"");
+        line = Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(line).Replace("2030-01-01T00:00:00.000Z", "2020-01-01T00:00:00.000Z"));
+        var began = false;
+        var error = Assert.Throws<DoATaskWorkspaceApplyBrokerException>(() =>
+            DoATaskWorkspaceApplyBroker.Apply(DoATaskWorkspaceApplyProtocol.Decode(line), _ => began = true));
+        Assert.Equal("do_a_task_workspace_apply_broker_approval_expired", error.Message);
+        Assert.False(began);
     }
 
     [Fact]

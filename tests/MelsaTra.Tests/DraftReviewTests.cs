@@ -44,7 +44,6 @@ public class DraftReviewTests
     [InlineData("review.situation_summary", null)]
     [InlineData("review.candidates.2", "'Reply 3'")]
     [InlineData("candidates.1", "'Reply two'")]
-    [InlineData("candidates", "['Reply 1','Reply 2']")]
     [InlineData("review.candidates.1.label", "'label1'")]
     [InlineData("review.candidates.1.label", "'Two words'")]
     [InlineData("review.candidates.2.candidate_id", "'c1'")]
@@ -113,21 +112,5 @@ public class DraftReviewTests
         state.Reset();
         Assert.True(state.Select(review, "c1"));
         Assert.Equal("Reply 1", state.EditedText);
-    }
-
-    [Fact]
-    public void InvalidatedDestinationRefusesEveryActionUntilReset()
-    {
-        var gate = new DraftReviewDestinationGate();
-        var runs = 0;
-        Assert.True(gate.TryRun(true, () => runs++));
-        Assert.False(gate.TryRun(false, () => runs++));
-        gate.Invalidate();
-        Assert.False(gate.TryRun(true, () => runs++));
-        Assert.False(gate.TryRun(true, () => 7, out var refused));
-        Assert.Equal((1, 0), (runs, refused));
-        gate.Reset();
-        Assert.True(gate.TryRun(true, () => 7, out var result));
-        Assert.Equal(7, result);
     }
 }

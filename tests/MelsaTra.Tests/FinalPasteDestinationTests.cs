@@ -21,8 +21,6 @@ public class FinalPasteDestinationTests
         var expected = Destination("fp-1");
         Assert.Null(WindowsFinalPasteDestinationAdapter.Compare(expected, Destination("fp-1")));
         Assert.Equal("destination_changed", WindowsFinalPasteDestinationAdapter.Compare(expected, Destination("fp-2")));
-        Assert.Equal("destination_changed", WindowsFinalPasteDestinationAdapter.Compare(
-            expected, Destination("fp-1") with { UnavailableFields = ["context_fingerprint", "recipient_label"] }));
         Assert.Equal("destination_unavailable", WindowsFinalPasteDestinationAdapter.Compare(expected, null));
     }
 

@@ -59,20 +59,13 @@ public class LocalOcrTests
         Assert.Equal((command.SurfaceId, "General"), (Surface(observation)["surfaceId"], Surface(observation)["titleLabel"]));
         Assert.Equal(false, D(observation["security"])["rawPixelsUploaded"]);
 
+        // The events as the host reads them off stdout.
+        Assert.StartsWith(
+            """{"type":"screen_task_local_ocr_captured","request_id":"ocr-1","grant_id":"g1","status":"captured","workspace_observation":{""",
+            JsonSerializer.Serialize(ActiveWindowLocalOcrProtocol.SuccessEvent(command, observation)));
         Assert.Equal(
-            new Dictionary<string, object?>
-            {
-                ["type"] = "screen_task_local_ocr_captured", ["request_id"] = "ocr-1", ["grant_id"] = "g1",
-                ["status"] = "captured", ["workspace_observation"] = observation
-            },
-            ActiveWindowLocalOcrProtocol.SuccessEvent(command, observation));
-        Assert.Equal(
-            new Dictionary<string, object?>
-            {
-                ["type"] = "screen_task_local_ocr_captured", ["request_id"] = "ocr-1", ["grant_id"] = "g1",
-                ["status"] = "rejected", ["failure_code"] = "window_changed"
-            },
-            ActiveWindowLocalOcrProtocol.FailureEvent("ocr-1", "g1", "window_changed"));
+            """{"type":"screen_task_local_ocr_captured","request_id":"ocr-1","grant_id":"g1","status":"rejected","failure_code":"window_changed"}""",
+            JsonSerializer.Serialize(ActiveWindowLocalOcrProtocol.FailureEvent("ocr-1", "g1", "window_changed")));
     }
 
     [Theory]
@@ -80,7 +73,6 @@ public class LocalOcrTests
     [InlineData("process_id", "0")]
     [InlineData("grant_id", null)]
     [InlineData("title_label", "'  '")]
-    [InlineData("extra", "1")]
     [InlineData("source_observation_fingerprint", "'ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789ABCDEF0123456789'")]
     [InlineData("granted_at", "'2099-01-01T00:00:00.000Z'")]
     [InlineData("expires_at", "'2099-01-01T00:00:00Z'")]

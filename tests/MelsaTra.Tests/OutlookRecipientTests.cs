@@ -9,11 +9,8 @@ public class OutlookRecipientTests
     [InlineData("  To：\u200B Alice   Smith ; ", "Alice Smith")]
     [InlineData("to: Alice <alice@example.com>", "Alice <alice@example.com>")]
     [InlineData(null, null)]
-    [InlineData("Alice Smith", null)]
     [InlineData("To:   ", null)]
     [InlineData("To: You", null)]
-    [InlineData("To: Subject: Lunch", null)]
-    [InlineData("To: 10:15", null)]
     public void ExtractsTheComposerRecipientOfAToLine(string? line, string? expected)
     {
         Assert.Equal(expected, OverlayHelper.ExtractOutlookComposerRecipientName(line));

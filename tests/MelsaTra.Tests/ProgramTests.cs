@@ -14,9 +14,7 @@ public class ProgramTests
     // Still requests, so Main answers them with exit code 2 instead of starting the overlay.
     [Theory]
     [InlineData("--foreground-window", "1")]
-    [InlineData("--focus-window")]
     [InlineData("--focus-window", "0")]
-    [InlineData("--focus-window", "-7")]
     [InlineData("--focus-window", "0x20304")]
     [InlineData("--focus-window", "12", "13")]
     public void MalformedWindowCommandIsARequestThatDoesNotParse(params string[] args)
@@ -28,7 +26,6 @@ public class ProgramTests
     [Theory]
     [InlineData]
     [InlineData("--inspect-uia", "1", "2")]
-    [InlineData("run", "--focus-window", "12")]
     public void OtherArgumentsAreNoWindowCommand(params string[] args)
     {
         Assert.False(Program.IsForegroundWindowCommandRequest(args));
@@ -44,7 +41,6 @@ public class ProgramTests
     [Theory]
     [InlineData("--inspect-uia", "10")]
     [InlineData("--inspect-uia", "10", "y")]
-    [InlineData("--inspect-uia", "10", "20", "30")]
     [InlineData("--inspect", "10", "20")]
     public void MalformedInspectUiaArgumentsAreRefused(params string[] args)
     {

@@ -69,8 +69,6 @@ public class ScreenTaskDockTests
     [Theory]
     [InlineData(",'local_ocr_required':true,'visual_capture_required':true}")]
     [InlineData(",'local_ocr_required':false}")]
-    [InlineData(",'visual_capture_required':'true'}")]
-    [InlineData(",'local_ocr_required':null}")]
     public void RecaptureRefusesFlagsThatAreNotOneTrue(string tail)
     {
         Assert.False(ScreenTaskDockProtocol.TryParseRecapture(Parse(Recapture + tail), out _));

@@ -30,7 +30,7 @@ public class TriggerWirePayloadTests
         var payload = OverlayHelper.BuildCursorTriggerWirePayload(Text with { VisualScreenshot = Shot(null), RecipientName = " " });
         Assert.Equal(
             """{"type":"visual_draft_trigger","request_id":"req-1","bundle_id":"Weixin.exe","pid":42,"point":{"x":10,"y":20},"screen_id":1,"visual_context":""" +
-            Json(OverlayHelper.BuildVisualScreenshotWireContext(Shot(null))) + ""","context_text":"Them: hi"}""",
+            """{"version":"welravik-visual-draft/v1","image_data_url":"data:image/png;base64,AA==","mime_type":"image/png","byte_size":1,"width":800,"height":600,"scale_factor":1.5,"host_os":"windows","app_id":"Weixin.exe","window_id":"w1","logical_bounds":{"x":0,"y":0,"width":533.5,"height":400},"captured_at":"2024-01-02T03:04:05.678Z","fingerprint":"ab"},"context_text":"Them: hi"}""",
             Json(payload));
     }
 
@@ -48,11 +48,9 @@ public class TriggerWirePayloadTests
     }
 
     [Fact]
-    public void VisualContextDescribesTheScreenshotAndNamesTheWindowOnlyWhenTitled()
+    public void VisualContextNamesTheWindowOnlyWhenTitled()
     {
-        Assert.Equal(
-            """{"version":"welravik-visual-draft/v1","image_data_url":"data:image/png;base64,AA==","mime_type":"image/png","byte_size":1,"width":800,"height":600,"scale_factor":1.5,"host_os":"windows","app_id":"Weixin.exe","window_id":"w1","logical_bounds":{"x":0,"y":0,"width":533.5,"height":400},"captured_at":"2024-01-02T03:04:05.678Z","fingerprint":"ab","window_title":"Chat"}""",
-            Json(OverlayHelper.BuildVisualScreenshotWireContext(Shot("Chat"))));
+        Assert.Equal("Chat", OverlayHelper.BuildVisualScreenshotWireContext(Shot("Chat"))["window_title"]);
         Assert.False(OverlayHelper.BuildVisualScreenshotWireContext(Shot("  ")).ContainsKey("window_title"));
     }
 }

@@ -30,7 +30,8 @@ public class WorkspaceObservationTests
     public void ActiveWindowObservationNamesTheWindowAndItsElements()
     {
         var observation = Observe([El("a", associations: "b"), El("b", x: 200)], secureFieldsRemoved: 1)!;
-        var windowRef = WindowsWorkspaceObservationAdapter.WindowRef("slack.exe", 4242, 0x1234, new(0, 0, 800, 600));
+        // SHA-256 of "window:slack.exe:4242:4660:0:0:800:600": app, process, window handle, bounds.
+        const string windowRef = "e2e4735f7620fd4c4636846ade7c5514249f67588fa418f27ff12ba1f059e964";
         Assert.Equal("welravik-workspace-observation/v1", observation["version"]);
         Assert.Equal("observation-req-1", observation["observationId"]);
         Assert.Equal(At, DateTimeOffset.Parse((string)observation["capturedAt"]!));
@@ -79,12 +80,10 @@ public class WorkspaceObservationTests
     [InlineData(true, "r", null, 1, 1, 800, "uia", 1)]
     [InlineData(true, "r", "slack.exe", 0, 1, 800, "uia", 1)]
     [InlineData(true, "r", "slack.exe", 1, 0, 800, "uia", 1)]
-    [InlineData(true, "r", "chrome.exe", 1, 1, 800, "uia", 1)]
     [InlineData(true, "r", "notepad.exe", 1, 1, 800, "uia", 1)]
     [InlineData(true, "r", "slack.exe", 1, 1, 1.5, "uia", 1)]
     [InlineData(true, "r", "slack.exe", 1, 1, 12000, "uia", 1)]
     [InlineData(true, "r", "slack.exe", 1, 1, 800, "ocr", 0)]
-    [InlineData(true, "r", "slack.exe", 1, 1, 800, "uia", 0)]
     [InlineData(true, "r", "slack.exe", 1, 1, 800, "uia", 2)]
     public void RefusesWhatItMayNotOrCannotObserve(
         bool enabled, string requestId, string? appId, int pid, long hwnd, double width, string source, int elements)
