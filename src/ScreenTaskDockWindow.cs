@@ -196,10 +196,11 @@ internal sealed class ScreenTaskDockWindow : NoActivateWindow
             if (instructionBox is not null) BeginTyping();
             return;
         }
+        // The foreground goes back first, so the host's next capture sees the app, not the dock.
+        EndKeyboardFocusModeAndRestoreForeground();
         if (editingCandidateId is not null) EmitAction("select", editingCandidateId, text);
         else EmitAction("instruct", objectiveOverride: text);
         editingCandidateId = null;
-        EndKeyboardFocusModeAndRestoreForeground();
     }
 
     private void EmitAction(string action, string? candidateId = null, string? objectiveOverride = null)
