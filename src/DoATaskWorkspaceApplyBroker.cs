@@ -99,8 +99,13 @@ internal static class DoATaskWorkspaceApplyBroker {
                         // the attempt id, change index and a fresh GUID, so it cannot collide with
                         // a manifest path or another run.
                         var backup = source.Path + "\\." + Token(command, index, "modified");
-                        EnsureAbsent(backup);
-                        Record(new("modified", change.portable_path, Portable(source, backup), before, after));
+                        try {
+                            EnsureAbsent(backup);
+                            Record(new("modified", change.portable_path, Portable(source, backup), before, after));
+                        } catch {
+                            TryDeleteKnownFile(temporary);
+                            throw;
+                        }
                         // ReplaceFile swaps the new content in and keeps the old content as the
                         // backup in one call; a failure is reported as an uncertain effect because
                         // which of the three names holds what is unknown.

@@ -160,13 +160,22 @@ internal sealed partial class DoATaskWorkspaceApplyJournal
         )
             throw new DoATaskWorkspaceApplyJournalException("invalid");
         ValidateOperation(operation);
-        // A new array is built rather than mutated, so a failed Persist leaves no half-recorded
-        // operation in the original array.
+        // A new array is built rather than mutated, so a failed Persist puts the original payload
+        // back and no failed operation is written later.
+        var previous = payload;
         payload = payload with
         {
             operations = [.. payload.operations, operation],
         };
-        Persist(false);
+        try
+        {
+            Persist(false);
+        }
+        catch
+        {
+            payload = previous;
+            throw;
+        }
     }
 
     /// <summary>
@@ -176,11 +185,21 @@ internal sealed partial class DoATaskWorkspaceApplyJournal
     {
         if (payload.phase != "applying")
             throw new DoATaskWorkspaceApplyJournalException("invalid");
+        // A failed Persist puts the applying phase back, so the transition can be retried.
+        var previous = payload;
         payload = payload with
         {
             phase = "applied",
         };
-        Persist(false);
+        try
+        {
+            Persist(false);
+        }
+        catch
+        {
+            payload = previous;
+            throw;
+        }
     }
 
     internal void Remove()

@@ -338,7 +338,8 @@ internal sealed class FlowWindow : NoActivateWindow
 
     private void SubmitInlineEdit(FlowModel model)
     {
-        if (!allowsEffect(NativeAcceptanceEffect.Execute))
+        // A second click on the Apply button still on screen after a submit sends nothing.
+        if (!isEditing || !allowsEffect(NativeAcceptanceEffect.Execute))
         {
             return;
         }

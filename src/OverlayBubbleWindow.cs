@@ -597,9 +597,13 @@ namespace MelsaTra
             Content = CreateErrorBubble(message);
             Show();
             AnimateIn(Content as UIElement, 0.92);
-            // This auto-hides after 2.5 s whatever is being shown at that time. The callback is
+            // This auto-hides after 2.5 s unless a newer request has started since. The callback is
             // sent back to the UI thread through the dispatcher.
-            System.Threading.Tasks.Task.Delay(2500).ContinueWith(_ => Dispatcher.BeginInvoke(new Action(Hide)));
+            System.Threading.Tasks.Task.Delay(2500).ContinueWith(_ => Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (req != requestId) return;
+                Hide();
+            })));
         }
 
         /// <summary>

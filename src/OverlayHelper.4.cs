@@ -32,6 +32,7 @@ internal sealed partial class OverlayHelper
     {
         List<ConversationMessage> messages = [];
         List<string> rejected = [];
+        int acceptedLines = 0;
         foreach (OcrObservedLine observed in observedLines
                      .OrderBy(static line => line.Top)
                      .ThenBy(static line => line.Left))
@@ -115,6 +116,7 @@ internal sealed partial class OverlayHelper
                 Text: text,
                 Bounds: new ConversationBounds(observed.Left, observed.Top, observed.Width, observed.Height),
                 Confidence: messageConfidence);
+            acceptedLines++;
             // Consecutive lines from the same speaker that are vertically contiguous merge into
             // one message. The bounds grow to the union of both boxes, and the lower confidence is
             // kept, so one unattributed line pulls the whole merged message down to 0.45.
@@ -149,7 +151,7 @@ internal sealed partial class OverlayHelper
         double alternationConfidence = Math.Min(messages.Count / 2d, 1);
         double contactConfidence = string.IsNullOrWhiteSpace(recipientName) ? 0 : 1;
         double ocrConfidence = messages.Count == 0 ? 0 : messages.Average(static message => message.Confidence);
-        int totalLines = messages.Count + rejected.Count;
+        int totalLines = acceptedLines + rejected.Count;
         double rejectionRatio = totalLines == 0 ? 0 : rejected.Count / (double)totalLines;
         // The weights 0.35 + 0.2 + 0.2 + 0.25 add up to 1, and rejected lines subtract up to 0.15.
         // For example, 4 messages all attributed, a recipient, OCR confidence 0.9 and 1 of 5 lines

@@ -209,7 +209,7 @@ internal sealed partial class OverlayHelper
   }
   private void CaptureScreenTaskLocalOcr(ActiveWindowLocalOcrCommand command)
   {
-    if (!config.ScreenVisualObservationEnabled)
+    if (!config.ScreenObservationEnabled || !config.ScreenVisualObservationEnabled)
     {
       Emit(ActiveWindowLocalOcrProtocol.FailureEvent(command.RequestId, command.GrantId, "disabled"));
       return;

@@ -27,9 +27,9 @@ namespace MelsaTra
             {
                 if (target == null || !BundleIdsEquivalent(target.BundleId, targetBundleId))
                 {
-                    // Re-capturing at the cursor keeps the stored target if the capture returns
-                    // null.
-                    target = CapturePasteTargetForBundle(targetBundleId, NativeMethods.GetCursorPoint()) ?? target;
+                    // A stored target of another app family is never kept, even if the capture
+                    // returns null.
+                    target = CapturePasteTargetForBundle(targetBundleId, NativeMethods.GetCursorPoint());
                 }
             }
             // In bound mode a missing target fails immediately instead of pasting into whatever

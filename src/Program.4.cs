@@ -102,14 +102,16 @@ internal static class NativeAcceptanceSafetyPolicy
     }
 
     /// <summary>
-    /// DictationInsert is special-cased to get an underscore; every other member is just
+    /// The two-word members are special-cased to get an underscore; every other member is just
     /// lowercased, so a multi-word member added later would lose its word break.
     /// </summary>
     internal static string WireEffect(NativeAcceptanceEffect effect)
     {
         return effect == NativeAcceptanceEffect.DictationInsert
             ? "dictation_insert"
-            : effect.ToString().ToLowerInvariant();
+            : effect == NativeAcceptanceEffect.ProviderMutation
+                ? "provider_mutation"
+                : effect.ToString().ToLowerInvariant();
     }
 
     /// <summary>

@@ -26,8 +26,8 @@ public class ConversationSnapshotTests
         Assert.Equal(["12:30"], snapshot.RejectedLines);
         Assert.Empty(snapshot.QualityReasons);
         Assert.Equal(new OverlayHelper.ConversationBounds(300, 100, 680, 44), snapshot.Messages[1].Bounds);
-        // 0.35 attribution + 0.2 alternation + 0.2 recipient + 0.9 * 0.25 OCR - 1/3 * 0.15 rejected.
-        Assert.Equal(0.925, snapshot.Confidence);
+        // 0.35 attribution + 0.2 alternation + 0.2 recipient + 0.9 * 0.25 OCR - 1/5 * 0.15 rejected.
+        Assert.Equal(0.945, snapshot.Confidence);
         Assert.Equal(
             "Them: Are you coming tonight? Let me know soon\nYou: Yes, see you at eight and bring snacks",
             OverlayHelper.GetUsableWhatsAppConversationContext(snapshot));
