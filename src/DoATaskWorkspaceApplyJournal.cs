@@ -160,22 +160,12 @@ internal sealed partial class DoATaskWorkspaceApplyJournal
         )
             throw new DoATaskWorkspaceApplyJournalException("invalid");
         ValidateOperation(operation);
-        // A new array is built rather than mutated, so a failed Persist puts the original payload
-        // back and no failed operation is written later.
-        var previous = payload;
-        payload = payload with
+        // A new array is built rather than mutated, so a failed persist leaves no failed
+        // operation to be written later.
+        PersistUpdate(payload with
         {
             operations = [.. payload.operations, operation],
-        };
-        try
-        {
-            Persist(false);
-        }
-        catch
-        {
-            payload = previous;
-            throw;
-        }
+        });
     }
 
     /// <summary>
@@ -185,12 +175,21 @@ internal sealed partial class DoATaskWorkspaceApplyJournal
     {
         if (payload.phase != "applying")
             throw new DoATaskWorkspaceApplyJournalException("invalid");
-        // A failed Persist puts the applying phase back, so the transition can be retried.
-        var previous = payload;
-        payload = payload with
+        // A failed persist keeps the applying phase, so the transition can be retried.
+        PersistUpdate(payload with
         {
             phase = "applied",
-        };
+        });
+    }
+
+    /// <summary>
+    /// Writes the updated payload over the journal; if that fails the previous payload is put
+    /// back, so memory never holds what the file does not.
+    /// </summary>
+    void PersistUpdate(DoATaskWorkspaceApplyJournalPayload updated)
+    {
+        var previous = payload;
+        payload = updated;
         try
         {
             Persist(false);
