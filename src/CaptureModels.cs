@@ -1,5 +1,3 @@
-using System;
-using System.Collections.Generic;
 using AutomationElement = System.Windows.Automation.AutomationElement;
 
 namespace MelsaTra;

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace MelsaTra;
 
 internal readonly record struct DictationTargetEligibility(

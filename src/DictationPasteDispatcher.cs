@@ -1,7 +1,3 @@
-using System.Collections.Concurrent;
-using System.Text.Json;
-using System.Windows.Automation;
-
 namespace MelsaTra;
 
 /// <summary>

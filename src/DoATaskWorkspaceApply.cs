@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32.SafeHandles;
-
 namespace MelsaTra;
 
 internal sealed class DoATaskWorkspaceApplyBrokerException : Exception

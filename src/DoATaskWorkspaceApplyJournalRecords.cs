@@ -1,9 +1,3 @@
-using System;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using Microsoft.Win32.SafeHandles;
-
 namespace MelsaTra;
 
 internal sealed class DoATaskWorkspaceApplyJournalException : Exception

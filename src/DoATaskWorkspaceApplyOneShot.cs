@@ -1,12 +1,3 @@
-using System;
-using System.Buffers;
-using System.IO;
-using System.IO.Compression;
-using System.IO.Pipes;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Runtime.InteropServices;
-
 namespace MelsaTra;
 
 internal static class DoATaskWorkspaceApplyOneShot

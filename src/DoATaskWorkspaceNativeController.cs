@@ -1,9 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using Microsoft.Win32.SafeHandles;
-
 namespace MelsaTra;
 
 /// <summary>

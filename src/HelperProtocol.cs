@@ -1,8 +1,4 @@
-using System;
-using System.IO.Pipes;
-using System.Security.Cryptography;
 using System.Text.Json;
-using System.Windows;
 
 namespace MelsaTra
 {

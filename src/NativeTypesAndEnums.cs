@@ -1,14 +1,4 @@
-using System;
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.Marshalling;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
-using System.Text.Json;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Automation;
-using Microsoft.Win32;
 
 namespace MelsaTra;
 

@@ -1,18 +1,7 @@
 using System.Buffers;
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Pipes;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text.Json;
 using System.Windows;
-using System.Windows.Automation;
-using System.Windows.Automation.Text;
-using System.Windows.Controls;
-using System.Windows.Media.Effects;
-using System.Windows.Threading;
-using Microsoft.Win32;
 using Windows.Media.Ocr;
-using WinRT.Interop;
 
 namespace MelsaTra;
 

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Text.Json;
 namespace MelsaTra {
     internal sealed record ProgressItem(string Id, string Title, string State, double? Progress);

@@ -2,8 +2,6 @@ using System.Globalization;
 using System.Text.Json;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 
