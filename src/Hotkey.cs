@@ -67,6 +67,6 @@ internal static class FinalPasteKeyboardGate
         }
 
         if (virtualKey != 0x0D) return false;
-        return message is 0x0100 or 0x0101 or 0x0104 or 0x0105;
+        return message is NativeMethods.WM_KEYDOWN or NativeMethods.WM_KEYUP or NativeMethods.WM_SYSKEYDOWN or NativeMethods.WM_SYSKEYUP;
     }
 }

@@ -33,7 +33,7 @@ internal sealed partial class OverlayHelper
         var isWeChat = IsWeChatBundle(bundleId);
         // WeChat images are read at double size, so every OCR coordinate comes back twice as large
         // until rescaled below.
-        var scale = isWeChat ? 2d : 1d;
+        var scale = isWeChat ? WeChatOcrScale : 1d;
 
         if (isWeChat)
         {
@@ -52,8 +52,8 @@ internal sealed partial class OverlayHelper
                 WinRtGraphicsImaging.BitmapAlphaMode.Premultiplied,
                 new WinRtGraphicsImaging.BitmapTransform
                 {
-                    ScaledWidth = checked(decoder.PixelWidth * 2u),
-                    ScaledHeight = checked(decoder.PixelHeight * 2u)
+                    ScaledWidth = checked(decoder.PixelWidth * WeChatOcrScale),
+                    ScaledHeight = checked(decoder.PixelHeight * WeChatOcrScale)
                 },
                 WinRtGraphicsImaging.ExifOrientationMode.IgnoreExifOrientation,
                 WinRtGraphicsImaging.ColorManagementMode.DoNotColorManage)

@@ -109,8 +109,8 @@ internal sealed class ProgressWindow : NoActivateWindow
             });
         }
         // Two nodes on one centre: a wide faint halo drawn first, then a solid core on top.
-        AddNode(canvas, 6.5 * scale, brush, 0.18);
-        AddNode(canvas, 3.4 * scale, brush, 1.0);
+        AddNode(canvas, WelravikProgressMarkGeometry.NodeHaloRadius * scale, brush, 0.18);
+        AddNode(canvas, WelravikProgressMarkGeometry.NodeRadius * scale, brush, 1.0);
         return canvas;
     }
 
@@ -119,7 +119,7 @@ internal sealed class ProgressWindow : NoActivateWindow
         var center = WelravikProgressMarkGeometry.NodeCenter;
         // This scale is canvas width / 64, which for 18 is 0.28125, equal to 9/32, so the nodes
         // line up with the lines drawn above.
-        var scale = canvas.Width / 64.0;
+        var scale = canvas.Width / WelravikProgressMarkGeometry.ViewBox;
         var node = new Ellipse { Width = radius * 2, Height = radius * 2, Fill = brush, Opacity = opacity };
         Canvas.SetLeft(node, center.X * scale - radius);
         Canvas.SetTop(node, center.Y * scale - radius);
