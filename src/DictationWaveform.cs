@@ -128,8 +128,8 @@ internal sealed class DictationWaveform : FrameworkElement {
       var profile = ListeningProfiles[i];
       // With gain 1, a level of about 0.42 already gives full amplitude because of the 2.4 factor.
       var amplitude = Math.Clamp(displayedLevel * 2.4 * profile.Gain, 0, 1);
-      var height = 4 + 18 * amplitude;
-      var opacity = 0.56;
+      double height;
+      double opacity;
       // Below the heard-input threshold every bar stays a flat 4 px stub.
       if (displayedLevel < 0.035) {
         height = 4;

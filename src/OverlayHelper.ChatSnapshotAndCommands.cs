@@ -245,8 +245,7 @@ internal sealed partial class OverlayHelper
 
     private static bool LooksLikeNumericOcrArtifact(string value)
     {
-        int length = value.Length;
-        return length is >= 1 and <= 4 && value.All(char.IsDigit);
+        return value.Length is >= 1 and <= 4 && value.All(char.IsDigit);
     }
 
     private static bool IsCjkCharacter(char character)

@@ -15,12 +15,10 @@ internal sealed partial class OverlayHelper
         var value = ReadDictationText(target.Element);
         var legacy = ReadDictationLegacyValue(target.Element);
         var accessibleName = ReadDictationAccessibleName(target.Element);
-        var currentBefore = "";
-        var currentAfter = "";
         // A missing ValuePattern value fails the check even when the selection was read. Both
         // sides must match the values stored on the target exactly.
         return value is not null
-            && DictationInsertText.TryNormalizeSelection(value, legacy, before, after, accessibleName, out currentBefore, out currentAfter)
+            && DictationInsertText.TryNormalizeSelection(value, legacy, before, after, accessibleName, out var currentBefore, out var currentAfter)
             && currentBefore == target.Before
             && currentAfter == target.After;
     }

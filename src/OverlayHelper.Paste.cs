@@ -327,9 +327,8 @@ namespace MelsaTra
                 return !requireBinding;
             }
             var (currentRecipient, currentContext) = CapturePasteTargetConversation(target);
-            var expectedRecipientBinding = target.RecipientBinding!;
             string? currentThread = CapturePlatformConversationThreadBinding(target.Hwnd, target.BundleId, currentRecipient);
-            return IsConversationBindingMatch(expectedRecipientBinding, target.ThreadBinding, target.ConversationAnchor, ComputeRecipientBinding(target.BundleId, currentRecipient), currentThread, currentContext);
+            return IsConversationBindingMatch(target.RecipientBinding, target.ThreadBinding, target.ConversationAnchor, ComputeRecipientBinding(target.BundleId, currentRecipient), currentThread, currentContext);
         }
 
         private (string Recipient, string? Context) CapturePasteTargetConversation(PasteTarget target)
@@ -761,7 +760,7 @@ namespace MelsaTra
             {
                 // ignore
             }
-            AutomationElement? child = null;
+            AutomationElement? child;
             try { child = TreeWalker.ControlViewWalker.GetFirstChild(element); }
             catch { child = null; }
             var childSeen = seen + 1;

@@ -202,8 +202,7 @@ internal sealed partial class OverlayHelper {
         };
 
         if (trigger.VisualScreenshot is not null) {
-            var screenshot = trigger.VisualScreenshot;
-            payload["visual_context"] = BuildVisualScreenshotWireContext(screenshot);
+            payload["visual_context"] = BuildVisualScreenshotWireContext(trigger.VisualScreenshot);
         } else {
             if (!string.IsNullOrWhiteSpace(trigger.ContextText)) {
                 payload["context_text"] = trigger.ContextText;
