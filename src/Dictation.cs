@@ -269,23 +269,23 @@ internal sealed class DictationInsertionCoordinator<TTarget>
             return;
         }
 
-        // Result ownership ends ResultReportMargin before the deadline, so a result produced now
-        // still has time to be reported; e.g. PerformByTime 10:00:01.000 stops owning at
+        // A mutation may start only until ResultReportMargin before the deadline, so its result
+        // still has time to be reported; e.g. PerformByTime 10:00:01.000 stops allowing it at
         // 10:00:00.500.
-        bool OwnsResult() =>
+        bool CanStartMutation() =>
             activeRequestIds.Contains(command.RequestId) &&
             !cancelledRequestIds.Contains(command.RequestId) &&
             !isCancellationRequested(command.RequestId) &&
             clock() + ResultReportMargin < command.PerformByTime;
-        // Mutation ownership runs up to the deadline itself, later than result ownership, so a
-        // write may still be allowed when its outcome can no longer be reported.
-        bool OwnsMutation() =>
+        // The result may be observed up to the deadline itself, later than a mutation may start,
+        // so a write already started can still be checked.
+        bool CanObserveResult() =>
             activeRequestIds.Contains(command.RequestId) &&
             !cancelledRequestIds.Contains(command.RequestId) &&
             !isCancellationRequested(command.RequestId) &&
             clock() < command.PerformByTime;
         activeRequestIds.Add(command.RequestId);
-        var terminal = port.DispatchDirect(command.Text, target, OwnsResult, OwnsMutation);
+        var terminal = port.DispatchDirect(command.Text, target, CanStartMutation, CanObserveResult);
         activeRequestIds.Remove(command.RequestId);
         // Discard or Clear during dispatch only marks the id; an insert that already happened is
         // downgraded to uncertain rather than reported as inserted.
@@ -353,12 +353,12 @@ internal sealed class DictationPasteCoordinator
             return;
         }
 
-        bool OwnsResult() =>
+        bool CanStartMutation() =>
             activeRequestIds.Contains(command.RequestId) &&
             !cancelledRequestIds.Contains(command.RequestId) &&
             !isCancellationRequested(command.RequestId) &&
             clock() + ResultReportMargin < command.PerformByTime;
-        bool OwnsMutation() =>
+        bool CanObserveResult() =>
             activeRequestIds.Contains(command.RequestId) &&
             !cancelledRequestIds.Contains(command.RequestId) &&
             !isCancellationRequested(command.RequestId) &&
@@ -368,7 +368,7 @@ internal sealed class DictationPasteCoordinator
         // A throwing dispatcher becomes a failed result so activeRequestIds is still cleaned up
         // and completion still runs.
         try {
-            terminal = dispatch(command.Text, OwnsResult, OwnsMutation);
+            terminal = dispatch(command.Text, CanStartMutation, CanObserveResult);
         } catch {
             terminal = DictationTerminalResult.Failed("paste_dispatch_failed");
         }

@@ -54,7 +54,7 @@ internal static class DoATaskWorkspaceApplyBroker {
             (journal ?? throw new DoATaskWorkspaceApplyBrokerException("recovery_required")).Append(operation);
         }
         var operations = new List<DoATaskWorkspaceAppliedOperation>();
-        var modifiedCount = 0;
+        var appliedFileCount = 0;
         try {
             for (var index = 0; index < command.changes.Length; index++) {
                 var change = command.changes[index];
@@ -81,10 +81,10 @@ internal static class DoATaskWorkspaceApplyBroker {
                             throw;
                         }
                         operations.Add(new DoATaskAddedFile(target, manifest));
-                        modifiedCount++;
+                        appliedFileCount++;
                         // Fault hook fires after the file is in place but before it is verified,
                         // to exercise recovery from a half-finished run.
-                        if (faults.CrashAfterAppliedFileCount == modifiedCount) {
+                        if (faults.CrashAfterAppliedFileCount == appliedFileCount) {
                             throw new DoATaskWorkspaceSimulatedCrashException();
                         }
                         VerifyFile(target, source, manifest);
@@ -111,8 +111,8 @@ internal static class DoATaskWorkspaceApplyBroker {
                         // which of the three names holds what is unknown.
                         Replace(target, temporary, backup);
                         operations.Add(new DoATaskModifiedFile(target, backup, before, after));
-                        modifiedCount++;
-                        if (faults.CrashAfterAppliedFileCount == modifiedCount) {
+                        appliedFileCount++;
+                        if (faults.CrashAfterAppliedFileCount == appliedFileCount) {
                             throw new DoATaskWorkspaceSimulatedCrashException();
                         }
                         // The backup is compared by content only, since its portable path differs
@@ -131,8 +131,8 @@ internal static class DoATaskWorkspaceApplyBroker {
                         // recoverable until cleanup after the journal is marked applied.
                         MoveExclusive(target, backup);
                         operations.Add(new DoATaskDeletedFile(target, backup, before));
-                        modifiedCount++;
-                        if (faults.CrashAfterAppliedFileCount == modifiedCount) {
+                        appliedFileCount++;
+                        if (faults.CrashAfterAppliedFileCount == appliedFileCount) {
                             throw new DoATaskWorkspaceSimulatedCrashException();
                         }
                         VerifyTransactionFile(backup, source, before);
@@ -221,16 +221,16 @@ internal static class DoATaskWorkspaceApplyBroker {
             } catch { }
             // Directories may have been created or removed but no file was touched, so there is no
             // receipt that can describe partial file progress and the error propagates.
-            if (modifiedCount == 0) {
+            if (appliedFileCount == 0) {
                 throw;
             }
             // A run counts as cleanly reverted only when every applied file came back, the
             // workspace scans equal to the approved baseline and the staging folder still equals
             // the reviewed manifest; anything short of all three falls through to the uncertain
             // paths below.
-            if (reverted == modifiedCount && ManifestEquals(rolledBack, baseline) && ManifestEquals(stageAfterFailure, staged)) {
+            if (reverted == appliedFileCount && ManifestEquals(rolledBack, baseline) && ManifestEquals(stageAfterFailure, staged)) {
                 journal?.Remove();
-                return Receipt(command, "reverted", FailureReason(error), modifiedCount, reverted, "approved_baseline", false, clock.StartedAt ?? began);
+                return Receipt(command, "reverted", FailureReason(error), appliedFileCount, reverted, "approved_baseline", false, clock.StartedAt ?? began);
             }
             // If the staging folder itself changed, the outcome cannot be explained against the
             // reviewed set, so the original error propagates instead of an uncertain receipt.
@@ -248,7 +248,7 @@ internal static class DoATaskWorkspaceApplyBroker {
                         : "different";
             // Reverted is capped at the applied count so the receipt never reports more undone
             // files than were done.
-            return Receipt(command, "uncertain", "rollback_failed", modifiedCount, Math.Min(reverted, modifiedCount), finalState, true, clock.StartedAt ?? began);
+            return Receipt(command, "uncertain", "rollback_failed", appliedFileCount, Math.Min(reverted, appliedFileCount), finalState, true, clock.StartedAt ?? began);
         }
     }
 

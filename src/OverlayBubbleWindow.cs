@@ -304,7 +304,7 @@ namespace MelsaTra
             // Only the candidate whose id matches the current selection is drawn in the
             // highlighted style. Only that one can host the editor.
             var selected = candidate.CandidateId == reviewState.SelectedCandidateId;
-            var selectedShadowBrush = new System.Windows.Media.SolidColorBrush(
+            var selectedForegroundBrush = new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromRgb(15, 31, 31));
             var content = new Grid();
             content.ColumnDefinitions.Add(new ColumnDefinition { Width = Windows.GridLength.Auto });
@@ -325,7 +325,7 @@ namespace MelsaTra
                     Text = candidate.Label,
                     FontSize = 11,
                     FontWeight = System.Windows.FontWeights.Bold,
-                    Foreground = !selected ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(117, 228, 218)) : selectedShadowBrush
+                    Foreground = !selected ? new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(117, 228, 218)) : selectedForegroundBrush
                 }
             };
             Grid.SetColumn(badge, 0);
@@ -346,9 +346,9 @@ namespace MelsaTra
                     MaxHeight = 64,
                     VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
                     Background = System.Windows.Media.Brushes.Transparent,
-                    Foreground = selected ? selectedShadowBrush : System.Windows.Media.Brushes.White,
+                    Foreground = selected ? selectedForegroundBrush : System.Windows.Media.Brushes.White,
                     BorderThickness = new System.Windows.Thickness(0),
-                    CaretBrush = selected ? selectedShadowBrush : System.Windows.Media.Brushes.White,
+                    CaretBrush = selected ? selectedForegroundBrush : System.Windows.Media.Brushes.White,
                     Padding = new System.Windows.Thickness(2)
                 };
                 // Every keystroke is copied into reviewState, so the text is preserved even if the
@@ -362,7 +362,7 @@ namespace MelsaTra
                 {
                     Text = selected ? reviewState.EditedText : candidate.Text,
                     FontSize = 12,
-                    Foreground = selected ? selectedShadowBrush : System.Windows.Media.Brushes.White,
+                    Foreground = selected ? selectedForegroundBrush : System.Windows.Media.Brushes.White,
                     TextWrapping = TextWrapping.Wrap,
                     MaxHeight = 86
                 };
@@ -387,7 +387,7 @@ namespace MelsaTra
                         Text = "✓",
                         FontSize = 11,
                         FontWeight = System.Windows.FontWeights.Bold,
-                        Foreground = selectedShadowBrush,
+                        Foreground = selectedForegroundBrush,
                         HorizontalAlignment = Windows.HorizontalAlignment.Center,
                         VerticalAlignment = Windows.VerticalAlignment.Center
                     }

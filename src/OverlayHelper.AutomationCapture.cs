@@ -278,14 +278,14 @@ internal sealed partial class OverlayHelper
         if (!string.IsNullOrWhiteSpace(composerRecipient)) return composerRecipient.Trim();
         // Lines are scanned from the bottom up, so the composer nearest the end of the text wins.
         // An explicit composer recipient always takes priority.
-        var composerContext = (contextText ?? "")
+        var contextComposerRecipient = (contextText ?? "")
             .Replace("\r", "\n")
             .Split('\n')
             .Reverse()
             .Select(ExtractOutlookComposerRecipientName)
             .FirstOrDefault(candidate => !string.IsNullOrWhiteSpace(candidate));
         // This falls back to the sender found in the header.
-        return composerContext ?? ExtractOutlookRecipientName(contextText ?? "");
+        return contextComposerRecipient ?? ExtractOutlookRecipientName(contextText ?? "");
     }
 
     private static bool IsLikelyRecipientName(string candidate)

@@ -69,8 +69,8 @@ internal sealed partial class OverlayHelper
 
         // The region width is scaled to match the enlarged bitmap, e.g. a 400-wide region becomes
         // 800 while the pixels are doubled.
-        var logicalRegionWidth = regionWidth * scale;
-        var lines = await ReadChatOcrLinesAsync(bitmap, baseEngine, logicalRegionWidth);
+        var scaledRegionWidth = regionWidth * scale;
+        var lines = await ReadChatOcrLinesAsync(bitmap, baseEngine, scaledRegionWidth);
         if (isWeChat)
         {
             lines = NormalizeWeChatOcrLines(lines).ToList();
@@ -82,7 +82,7 @@ internal sealed partial class OverlayHelper
         if (isWeChat && CreateChineseOcrEngine() is { } chineseEngine)
         {
             var chineseLines = NormalizeWeChatOcrLines(
-                await ReadChatOcrLinesAsync(bitmap, chineseEngine, logicalRegionWidth)).ToList();
+                await ReadChatOcrLinesAsync(bitmap, chineseEngine, scaledRegionWidth)).ToList();
             EmitCaptureDebug("wechat_ocr_chinese_lines", JsonSerializer.Serialize(chineseLines));
             lines = MergeChatOcrObservedLines(lines, chineseLines).ToList();
             EmitCaptureDebug("wechat_ocr_merged_lines", JsonSerializer.Serialize(lines));

@@ -272,8 +272,8 @@ internal sealed partial class OverlayHelper
         var executable = WindowsFinalPasteDestinationAdapter.ExecutableForProcess(pid);
         if (pid <= 0 || executable is null) return null;
         var title = NativeMethods.GetWindowTitle(hwnd);
-        var process = GetProcessName((uint)pid);
-        var bundleId = ResolveBundleId(hwnd, process, title);
+        var processName = GetProcessName((uint)pid);
+        var bundleId = ResolveBundleId(hwnd, processName, title);
         if (IsOutlookBundle(bundleId))
         {
             // Outlook is captured as the trigger captured it: in its composer region, with the
@@ -297,10 +297,10 @@ internal sealed partial class OverlayHelper
         // The destination is revalidated against the perform-time token before the clipboard is
         // touched. This runs first so the clipboard is never overwritten for a recipient that has
         // already changed.
-        var afterClipboard = CaptureCurrentFinalPasteDestination();
-        var afterClipboardValidation = WindowsFinalPasteDestinationAdapter.Validate(expected, capture, afterClipboard);
-        if (!afterClipboardValidation.IsValid || afterClipboardValidation.RevalidatedToken is not WindowsDestinationCapture clipboardRevalidated)
-            return PasteDispatch.Failed(afterClipboardValidation.FailureCode ?? "destination_uncertain");
+        var beforeClipboardDestination = CaptureCurrentFinalPasteDestination();
+        var beforeClipboardValidation = WindowsFinalPasteDestinationAdapter.Validate(expected, capture, beforeClipboardDestination);
+        if (!beforeClipboardValidation.IsValid || beforeClipboardValidation.RevalidatedToken is not WindowsDestinationCapture clipboardRevalidated)
+            return PasteDispatch.Failed(beforeClipboardValidation.FailureCode ?? "destination_uncertain");
         IDataObject? previousClipboard = null;
         try { previousClipboard = System.Windows.Clipboard.GetDataObject(); }
         catch (Exception ex) { EmitLog("debug", "final paste clipboard snapshot skipped: " + ex.Message); }
@@ -314,11 +314,11 @@ internal sealed partial class OverlayHelper
         var clipboardSequence = NativeMethods.GetClipboardSequence();
         // The destination is checked again after the clipboard write, because focus can move while
         // the clipboard is being set.
-        var afterSend = WindowsFinalPasteDestinationAdapter.Validate(expected, clipboardRevalidated, CaptureCurrentFinalPasteDestination());
-        if (!afterSend.IsValid || afterSend.RevalidatedToken is not WindowsDestinationCapture postRevalidated)
+        var afterClipboardWrite = WindowsFinalPasteDestinationAdapter.Validate(expected, clipboardRevalidated, CaptureCurrentFinalPasteDestination());
+        if (!afterClipboardWrite.IsValid || afterClipboardWrite.RevalidatedToken is not WindowsDestinationCapture postRevalidated)
         {
             ScheduleClipboardRestore(previousClipboard, clipboardSequence, body);
-            return PasteDispatch.Failed(afterSend.FailureCode ?? "destination_uncertain");
+            return PasteDispatch.Failed(afterClipboardWrite.FailureCode ?? "destination_uncertain");
         }
         // The paste is refused when the remaining time before performBy is within the report
         // margin, which leaves room to report a result before the deadline.

@@ -37,19 +37,18 @@ internal sealed partial class OverlayHelper {
         var pasteTarget = preparation.PasteTarget;
         var outlookComposerRegion = preparation.ContextComposerRegion;
         var preparedContext = preparation.Context;
-        var pageText = preparedContext.Text;
-        var capturedContextText = pageText;
+        var capturedContextText = preparedContext.Text;
 
-        string? outlookComposerScreenCapture = null;
+        string? outlookComposerRecipient = null;
         if (visualScreenshot is null && IsOutlookBundle(seed.BundleId)) {
-            outlookComposerScreenCapture = CaptureOutlookComposerRecipient(seed.Hwnd)
+            outlookComposerRecipient = CaptureOutlookComposerRecipient(seed.Hwnd)
                 ?? CaptureOutlookComposerRecipientFromOcr(seed.Hwnd, outlookComposerRegion);
-            recipientName = ResolveOutlookRecipientName(outlookComposerScreenCapture, capturedContextText);
+            recipientName = ResolveOutlookRecipientName(outlookComposerRecipient, capturedContextText);
         }
 
         var contextEvidence = preparedContext.Evidence;
         if (contextEvidence is null && IsOutlookBundle(seed.BundleId) && preparedContext.Source == "ocr") {
-            contextEvidence = BuildOutlookContextEvidenceWireObject(capturedContextText, outlookComposerScreenCapture ?? recipientName);
+            contextEvidence = BuildOutlookContextEvidenceWireObject(capturedContextText, outlookComposerRecipient ?? recipientName);
         }
 
         var conversationIdentity = visualScreenshot is null
@@ -71,7 +70,7 @@ internal sealed partial class OverlayHelper {
         FinalPasteWindowsDestination? finalPasteWindowsDestinationDescriptor = null;
         if (visualScreenshot is null) {
             var executable = WindowsFinalPasteDestinationAdapter.ExecutableForProcess(seed.Pid);
-            var finalPasteBinding = executable is null
+            var destinationCapture = executable is null
                 ? null
                 : WindowsFinalPasteDestinationAdapter.Capture(
                     seed.Hwnd,
@@ -81,7 +80,7 @@ internal sealed partial class OverlayHelper {
                     recipientName,
                     capturedContextText
                 );
-            finalPasteWindowsDestinationDescriptor = finalPasteBinding?.Descriptor;
+            finalPasteWindowsDestinationDescriptor = destinationCapture?.Descriptor;
         }
 
         Dictionary<string, object?>? workspaceObservation = null;

@@ -932,7 +932,7 @@ internal sealed partial class OverlayHelper
         // The anchor comes from the captured context text, so an empty capture still yields an
         // anchor from an empty string.
         string conversationAnchor = ComputeConversationAnchor(context.Text);
-        VisualTriggerPreparation bareFallback = new(
+        VisualTriggerPreparation nonVisualPreparation = new(
             recipientName,
             pasteTarget,
             composerRegion,
@@ -940,7 +940,7 @@ internal sealed partial class OverlayHelper
             recipientBinding,
             conversationThreadBinding,
             conversationAnchor);
-        return FinishTrigger(seed, null, bareFallback);
+        return FinishTrigger(seed, null, nonVisualPreparation);
     }
 
     /// <summary>
