@@ -438,7 +438,7 @@ internal sealed partial class OverlayHelper
                 // the length limit. Anything else clears the capture. Key-up history is reset
                 // either way.
                 hotkeyCapture = feature is "magic_cursor" or "magic_action" or "voice_input"
-                    && id is { Length: > 0 and <= WorkspaceObservationMaxAutomationIdCharacters }
+                    && id is { Length: > 0 and <= 512 }
                     ? (feature, id) : null;
                 lastKeyUpAt.Clear();
                 break;
