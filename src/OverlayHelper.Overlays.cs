@@ -167,7 +167,7 @@ internal sealed partial class OverlayHelper
         var approval = finalPasteMachine.Approve(DateTimeOffset.UtcNow, FinalPasteNonce.Generate);
         if (approval is null)
         {
-            // A move from Prepared to NoPending during Approve means the approval expired inside
+            // A move from Prepared to Idle during Approve means the approval expired inside
             // that call, so the user sees the expiry instead of a bare log line.
             if (phase == FinalPastePhase.Prepared && finalPasteMachine.Phase == FinalPastePhase.Idle)
             {

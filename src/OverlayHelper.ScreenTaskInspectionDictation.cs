@@ -483,7 +483,7 @@ internal sealed partial class OverlayHelper
     TreeWalker walker = TreeWalker.RawViewWalker;
     Queue<(AutomationElement Element, int Depth)> pending = new();
     pending.Enqueue((element, 0));
-    // The breadth-first walk stops at 256 listed entries, and line 476 counts queued ones too, so
+    // The breadth-first walk stops at 256 listed entries, and the child loop below counts queued ones too, so
     // the queue never outgrows what can still be listed.
     while (pending.Count > 0 && result.Count < 256)
     {
