@@ -154,7 +154,7 @@ internal sealed partial class OverlayHelper
     {
       return ScreenTaskRecaptureResult.Rejected("capture_failed");
     }
-    Dictionary<string, object?>? observation = WindowsWorkspaceObservationAdapter.BuildS0ActiveWindow(
+    Dictionary<string, object?>? observation = WindowsWorkspaceObservationAdapter.BuildUiaActiveWindow(
       true,
       seed.RequestId,
       seed.BundleId,

@@ -87,7 +87,7 @@ internal sealed partial class OverlayHelper {
         if (visualScreenshot is null && NativeMethods.GetWindowRect(seed.Hwnd, out var activeWindowRect)) {
             var width = activeWindowRect.Right - activeWindowRect.Left;
             var height = activeWindowRect.Bottom - activeWindowRect.Top;
-            workspaceObservation = WindowsWorkspaceObservationAdapter.BuildS0ActiveWindow(
+            workspaceObservation = WindowsWorkspaceObservationAdapter.BuildUiaActiveWindow(
                 config.ScreenObservationEnabled,
                 seed.RequestId,
                 seed.BundleId,

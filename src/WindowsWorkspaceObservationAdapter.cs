@@ -45,7 +45,7 @@ internal static class WindowsWorkspaceObservationAdapter
     private static readonly HashSet<string> BrowserAppIds =
         new(StringComparer.OrdinalIgnoreCase) { "chrome.exe", "msedge.exe", "arc.exe" };
 
-    internal static Dictionary<string, object?>? BuildS0ActiveWindow(
+    internal static Dictionary<string, object?>? BuildUiaActiveWindow(
         bool enabled,
         string requestId,
         string? appId,

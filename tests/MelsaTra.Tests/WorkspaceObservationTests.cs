@@ -14,7 +14,7 @@ public class WorkspaceObservationTests
     internal static Dictionary<string, object?>? Observe(
         WindowsObservationElement[] elements, string appId = "slack.exe", int pid = 4242, double x = 0,
         int secureFieldsRemoved = 0, bool truncated = false) =>
-        WindowsWorkspaceObservationAdapter.BuildS0ActiveWindow(
+        WindowsWorkspaceObservationAdapter.BuildUiaActiveWindow(
             true, "req-1", appId, pid, 0x1234, "General", null, "uia", new(x, 0, 800, 600), At,
             new(elements, secureFieldsRemoved, truncated));
 
@@ -57,7 +57,7 @@ public class WorkspaceObservationTests
     [InlineData("UIA_RAW", 0.8)]
     public void SemanticTextWithoutElementsBecomesOneWindowTextElement(string source, double confidence)
     {
-        var observation = WindowsWorkspaceObservationAdapter.BuildS0ActiveWindow(
+        var observation = WindowsWorkspaceObservationAdapter.BuildUiaActiveWindow(
             true, "req-1", "teams.exe", 7, 9, null, "  Hi there\u200b ", source, new(0, 0, 800, 600), At)!;
         var element = Assert.Single(Elements(observation));
         Assert.Equal(("WindowText", "Hi there", confidence), (element["role"], element["text"], element["confidence"]));
@@ -94,7 +94,7 @@ public class WorkspaceObservationTests
             1 => [El("a")],
             _ => [El("a", offscreen: true), El("b", x: 790)]
         };
-        Assert.Null(WindowsWorkspaceObservationAdapter.BuildS0ActiveWindow(
+        Assert.Null(WindowsWorkspaceObservationAdapter.BuildUiaActiveWindow(
             enabled, requestId, appId, pid, hwnd, "T", "\u200b", source, new(0, 0, width, 600), At,
             new(capture, 0, false)));
     }
