@@ -306,7 +306,7 @@ internal sealed partial class OverlayHelper
         string bundleId,
         bool clickBeforePaste)
     {
-        AutomationElement? focused = null;
+        AutomationElement? focused;
         var focusedHwnd = NativeMethods.GetFocusedWindow(hwnd);
         try
         {
