@@ -483,8 +483,8 @@ internal sealed partial class OverlayHelper
     TreeWalker walker = TreeWalker.RawViewWalker;
     Queue<(AutomationElement Element, int Depth)> pending = new();
     pending.Enqueue((element, 0));
-    // The breadth-first walk stops at 256 listed entries, and the child loop below counts queued ones too, so
-    // the queue never outgrows what can still be listed.
+    // The breadth-first walk stops at 256 listed entries, and the child loop below counts queued
+    // ones too, so the queue never outgrows what can still be listed.
     while (pending.Count > 0 && result.Count < 256)
     {
       (AutomationElement current, int depth) = pending.Dequeue();
